@@ -1,0 +1,328 @@
+#pragma warning disable CA1869       
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Threading;
+using cssys;
+
+namespace TCPServerClient;
+
+public class TCPClient
+{
+	public const int DefaultPort = 50000;
+	protected volatile TcpClient? _client;
+	protected volatile STask? _receiveTask = null;
+	protected volatile STask? _sendTask = null;
+	protected volatile Timer? _remoteCloseCheckTimer = null;
+	protected PacketBuffer? _readPackets = null;
+	protected PacketBuffer? _writePackets = null;
+	protected string? _host;
+	protected int _port;
+	protected int _receivedInvalidPacketCount = 0;
+	protected bool _isAuthenticated = false;
+	protected Stopwatch? _stopWatch = null;
+
+	public bool IsConnected => _receiveTask != null || _sendTask != null;
+	public string Host => _host!;
+	public int Port => _port;
+	public bool HasReadPackets => _readPackets != null && _readPackets.HasPackets;
+	public bool IsAuthenticated => _isAuthenticated;
+
+	public Action<TCPClient>? Connected;
+
+	public Action<TCPClient>? Closed;
+
+	public Action<TCPClient>? Timeouted;
+
+	public Func<TCPClient, byte[], bool>? ReceivedRawPacket;
+
+	public Func<TCPClient, int, bool>? ReceivedInvalidPacket;
+
+	public Action<TCPClient, Exception>? NetworkError;
+
+	public int CompressSizeThreshold { get; set; }
+
+	public TCPClient(int port = DefaultPort)
+	{
+		_port = port;
+		CompressSizeThreshold = 512;
+	}
+
+	public virtual void Connect(string host, int port = DefaultPort)
+	{
+		if(IsConnected == false) {
+			_host = host;
+			_port = port;
+			_receivedInvalidPacketCount = 0;
+			_client = new TcpClient();
+			STask.TaskStart(ConnectingThread);
+		} else {
+			throw new Exception("既にクライアントは接続を行っています。");
+		}
+	}
+
+	public void Write(byte[] array, int size = -1, bool crypt = true)
+	{
+		if(_writePackets != null) {
+			if(size < 0) {
+				size = array.Length;
+			}
+			byte[] pkt = new byte[size + 4];
+			pkt[0] = (byte)((size < CompressSizeThreshold ? 0 : 64) | (crypt ? 128 : 0));
+			Buffer.BlockCopy(array, 0, pkt, 4, size);
+			_writePackets.AddPacket(pkt, size + 4);
+		}
+	}
+
+	public void SystemWrite(byte command, byte[] array, int size = -1, bool crypt = true)
+	{
+		if(_writePackets != null) {
+			if(size < 0) {
+				size = array.Length;
+			}
+			byte[] pkt = new byte[size + 4];
+			pkt[0] = (byte)((size < CompressSizeThreshold ? 0 : 64) | (crypt ? 128 : 0) | (command & 0x3f));
+			Buffer.BlockCopy(array, 0, pkt, 4, size);
+			_writePackets.AddPacket(pkt, size + 4);
+		}
+	}
+
+	public byte[]? ReadPacket(bool wait = true) => _readPackets?.GetPacket(wait);
+
+	public virtual void Close()
+	{
+		if(IsConnected) {
+			_remoteCloseCheckTimer?.Dispose();
+			_remoteCloseCheckTimer = null;
+			STask sendTask = _sendTask!;
+			_receiveTask!.Cancel();
+			sendTask.Cancel();
+		}
+	}
+
+	protected virtual byte[]? OnPacketEncode(byte[] pkt)
+	{
+		if((pkt[0] & 0x40) != 0) {
+			byte[] compPkt;
+			try {
+				compPkt = SLZ4.Compress(pkt, 0, pkt.Length);
+				if(compPkt.Length > pkt.Length) {
+					pkt[0] &= 0xbf;
+					return pkt;
+				}
+			} catch(Exception) {
+				pkt[0] &= 0xbf;
+				return pkt;
+			}
+
+			int packetSize = pkt[0] | (pkt.Length << 8);
+			var buffer = new byte[compPkt.Length + 4];
+			Buffer.BlockCopy(BitConverter.GetBytes(packetSize), 0, buffer, 0, 4);
+			Buffer.BlockCopy(compPkt, 0, buffer, 4, compPkt.Length);
+			return buffer;
+		}
+		return pkt;
+	}
+
+	protected virtual byte[]? OnPacketDecode(byte[] pkt)
+	{
+		if((pkt[0] & 0x40) != 0) {
+			int completeSize = (int)((BitConverter.ToInt32(pkt, 0) & 0xffffff00) >> 8);
+			try {
+				return SLZ4.Decompress(pkt, 4, pkt.Length - 4, completeSize);
+			} catch(Exception) {
+				return null;
+			}
+		}
+		return pkt;
+	}
+
+	protected virtual void OnSystemCommand(byte command, byte[] pkt)
+	{
+		if(command == 1) {
+			_stopWatch!.Restart();
+		}
+	}
+
+	protected virtual bool OnReceivedPacket(byte[] pkt) => ReceivedRawPacket?.Invoke(this, pkt) == true;
+
+	public void CallReceivedInvalidPacketEvent(TCPClient client)
+	{
+		++_receivedInvalidPacketCount;
+		if(ReceivedInvalidPacket?.Invoke(client, _receivedInvalidPacketCount) == true) {
+			Close();
+		}
+	}
+
+	protected void ConnectingThread(STask task)
+	{
+		try {
+			_client!.Connect(_host!, _port);
+			Connected?.Invoke(this);
+			_readPackets = new PacketBuffer();
+			_writePackets = new PacketBuffer();
+			_receiveTask = STask.TaskStart(ReceiveThread);
+			_sendTask = STask.TaskStart(SendThread);
+			_remoteCloseCheckTimer = new Timer(RemoteCloseCheckTimer, null, 2000, 2000);
+			_stopWatch = Stopwatch.StartNew();
+		} catch(SocketException ex) {
+			_client!.Close();
+			_client = null;
+			_readPackets = null;
+			_writePackets = null;
+			NetworkError?.Invoke(this, ex);
+		}
+	}
+
+	protected void RemoteCloseCheckTimer(object? state)
+	{
+		if(_client != null) {
+			SystemWrite(1, new byte[1], 1, false);
+			if(_stopWatch!.Elapsed.TotalSeconds > 40) {
+				Timeouted?.Invoke(this);
+				Close();
+			}
+			OnTimerProcess(Environment.TickCount64);
+		}
+	}
+
+	protected virtual void OnTimerProcess(long nmillis)
+	{
+	}
+
+	protected void SendThread(STask task)
+	{
+		try {
+			var stream = _client!.GetStream();
+			while(true) {
+				Thread.Sleep(1);
+				task.Polling();
+				while(_writePackets!.HasPackets) {
+					byte[] pkt = _writePackets.GetPacket(false);
+					byte[]? convertedPacket = OnPacketEncode(pkt);
+					byte[] sizeBuf = BitConverter.GetBytes(convertedPacket!.Length);
+					stream.Write(sizeBuf, 0, 4);
+					stream.Write(convertedPacket, 0, convertedPacket.Length);
+					stream.Flush();
+				}
+			}
+		} catch(OperationCanceledException) {
+			if(_client != null) {
+				Closed?.Invoke(this);
+			}
+			if(_sendTask == null) {
+				_client!.Close();
+				_client = null;
+			}
+			_receiveTask = null;
+			_sendTask = null;
+			_writePackets = null;
+		} catch(SocketException ex) {
+			if(_sendTask == null) {
+				NetworkError?.Invoke(this, ex);
+				_client!.Close();
+				_client = null;
+			}
+			_receiveTask = null;
+			_sendTask = null;
+			_writePackets = null;
+		} catch(IOException) {
+			if(_client != null) {
+				Closed?.Invoke(this);
+			}
+			if(_sendTask == null) {
+				_client!.Close();
+				_client = null;
+			}
+			_receiveTask = null;
+			_sendTask = null;
+			_writePackets = null;
+		}
+	}
+
+	protected void ReceiveThread(STask task)
+	{
+		int timeTick;
+		try {
+			timeTick = 0;
+			byte[] sizeBuf = new byte[4];
+			NetworkStream stream = _client!.GetStream();
+			while(true) {
+				Thread.Sleep(1);
+				task.Polling();
+				if(stream.DataAvailable) {
+					int ds = stream.Read(sizeBuf, 0, 4);
+					timeTick = 0;
+					if(ds >= 4) {
+						int realpacketsize = BitConverter.ToInt32(sizeBuf, 0);
+						int packetsize = realpacketsize;
+						byte[] recvdata = new byte[realpacketsize];
+						while(realpacketsize > 0) {
+							task.Polling();
+							int rd = Math.Min(packetsize - timeTick, realpacketsize);
+							ds = stream.Read(recvdata, timeTick, rd);
+							realpacketsize -= ds;
+							timeTick += ds;
+						}
+						recvdata = OnPacketDecode(recvdata)!;
+						if(recvdata == null) {
+							++_receivedInvalidPacketCount;
+							if(ReceivedInvalidPacket?.Invoke(this, _receivedInvalidPacketCount) == true) {
+								Close();
+							}
+						} else {
+							byte command = (byte)(recvdata[0] & 0x3f);
+							if(command > 0) {
+								var data = new byte[recvdata.Length - 4];
+								Buffer.BlockCopy(recvdata, 4, data, 0, recvdata.Length - 4);
+								OnSystemCommand(command, data);
+							} else {
+								var data = new byte[recvdata.Length - 4];
+								Buffer.BlockCopy(recvdata, 4, data, 0, recvdata.Length - 4);
+								if(OnReceivedPacket(data) == false) {
+									_readPackets!.AddPacket(data);
+								}
+							}
+						}
+					}
+				}
+			}
+		} catch(OperationCanceledException) {
+			if(_client != null) {
+				Closed?.Invoke(this);
+			}
+			if(_receiveTask == null) {
+				_client!.Close();
+				_client = null;
+			}
+			_receiveTask = null;
+			_sendTask = null;
+			_readPackets = null;
+		} catch(IOException) {
+			if(_client != null) {
+				Closed?.Invoke(this);
+			}
+			if(_receiveTask == null) {
+				_client!.Close();
+				_client = null;
+			}
+			_receiveTask = null;
+			_sendTask = null;
+			_readPackets = null;
+		} catch(Exception ex) {
+			if(ex is SocketException || ex is ObjectDisposedException) {
+				if(_receiveTask == null) {
+					NetworkError?.Invoke(this, ex);
+					_client!.Close();
+					_client = null;
+				}
+				_receiveTask = null;
+				_sendTask = null;
+				_readPackets = null;
+			} else {
+				throw;
+			}
+		}
+	}
+}

@@ -645,7 +645,7 @@ namespace TCPServerClient
                         _fileTransfer.fileData.size = _fileTransfer.size = size;
                         // 送信バッファに圧縮後のサイズを入れる
                         Buffer.BlockCopy(BitConverter.GetBytes(size), 0, _buffer, 8, 8);
-                        _parent.SystemWrite((byte)TCPSystemCommand.AleadyFileSend, _buffer, 16);
+                        _parent.SystemWrite((byte)TCPSystemCommand.UpdateFileTransferSize, _buffer, 16);
                     }
                     // 通知の初期化
                     _fileTransfer.processSize = 0;
@@ -677,7 +677,7 @@ namespace TCPServerClient
                     ByteBuffer gb = new ByteBuffer(9);
                     gb.PutByte(1);
                     gb.PutLong(this._id);
-                    _parent.SystemWrite((byte)TCPSystemCommand.CancelFileTransfer, gb.ToArray());
+                    _parent.SystemWrite((byte)TCPSystemCommand.TransferResult, gb.ToArray());
                     if (_parent._iReceivedFilePacket != null)
                     {
                         _parent._iReceivedFilePacket.OnErrorFileTransfer((int)FTP_OPER.UPLOAD, 1, "'IO' Error has been occured with file transfer (" + this._id + ").", _parent, this._id, _fileTransfer.path, _fileTransfer.fileData);

@@ -330,7 +330,7 @@ public class TCPServer
                 task.Polling();       // キャンセルされてたらthrowする
                 if (_serverSocket!.Pending())
                 {
-                    if (_clientConnection.Count >= MaxClientConnectionCount)   // 同時接続数を超えていたら接続を切る
+                    if (_clientConnectionIP.Count >= MaxClientConnectionCount)   // 同時接続数を超えていたら接続を切る
                     {
                         _serverSocket.AcceptTcpClient().Close();
                         continue;

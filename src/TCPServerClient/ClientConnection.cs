@@ -6,7 +6,7 @@ using System.Threading;
 using CsCPOH;
 using CsSCPOH;
 using cssys;
-using cssys.Crypto;
+using static cssys.Crypto;
 
 namespace TCPServerClient;
 

@@ -159,13 +159,13 @@ public class TCPClient
 	{
 		try {
 			_client!.Connect(_host!, _port);
-			Connected?.Invoke(this);
 			_readPackets = new PacketBuffer();
 			_writePackets = new PacketBuffer();
 			_receiveTask = STask.TaskStart(ReceiveThread);
 			_sendTask = STask.TaskStart(SendThread);
 			_remoteCloseCheckTimer = new Timer(RemoteCloseCheckTimer, null, 2000, 2000);
 			_stopWatch = Stopwatch.StartNew();
+			Connected?.Invoke(this);
 		} catch(SocketException ex) {
 			_client!.Close();
 			_client = null;

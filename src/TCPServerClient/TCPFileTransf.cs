@@ -17,6 +17,16 @@ public static class TCPFileTransferDefines
 }
 
 /// <summary>
+/// ファイル転送の操作番号（サーバーのSOP_Receive / SOP_Send / SOP_Delete）
+/// </summary>
+public enum FTP_OPER
+{
+    UPLOAD = 0,
+    DOWNLOAD = 1,
+    DELETE = 2,
+}
+
+/// <summary>
 /// ファイルを受信終了したときのイベントを受け取るインターフェース
 /// </summary>
 public interface IReceivedFilePacketClient

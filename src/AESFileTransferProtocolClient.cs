@@ -387,11 +387,11 @@ namespace TCPServerClient
                         else
                         {
                             IProtocolBase rPacket = null;
-                            if (buffer.GetByteArray(-1).Length > 0)
+                            if (buffer.Size > buffer.Current)
                             {
                                 try
                                 {
-                                    rPacket = _wprotocol.BytesToProtocol(pkt);
+                                    rPacket = _wprotocol.BytesToProtocol(buffer.GetByteArray(-1));
                                 }
                                 catch (SProtocolException)
                                 {
@@ -501,12 +501,12 @@ namespace TCPServerClient
                                     FileUtil.Delete(transfer.tmpPath);
                                 }
                                 IProtocolBase rPacket = null;
-                                if (buf.GetByteArray(-1).Length > 0)
+                                if (buf.Size > buf.Current)
                                 {
                                     // 返却プロトコルがある場合は組み立てる
                                     try
                                     {
-                                        rPacket = _wprotocol.BytesToProtocol(pkt);
+                                        rPacket = _wprotocol.BytesToProtocol(buf.GetByteArray(-1));
                                     }
                                     catch (SProtocolException) { }
                                 }

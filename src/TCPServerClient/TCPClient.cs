@@ -211,7 +211,7 @@ public class TCPClient
 			if(_client != null) {
 				Closed?.Invoke(this);
 			}
-			if(_sendTask == null) {
+			if(Interlocked.Exchange(ref _sendTask, null) == null) {	// 後に終わったスレッドが閉じる
 				_client!.Close();
 				_client = null;
 			}
@@ -292,7 +292,7 @@ public class TCPClient
 			if(_client != null) {
 				Closed?.Invoke(this);
 			}
-			if(_receiveTask == null) {
+			if(Interlocked.Exchange(ref _sendTask, null) == null) {	// 後に終わったスレッドが閉じる
 				_client!.Close();
 				_client = null;
 			}

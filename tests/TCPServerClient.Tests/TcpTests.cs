@@ -99,6 +99,7 @@ public class TcpTests
         try
         {
             clients[0].Connect(Loopback.Host, server.Port);
+            Assert.True(Loopback.Until(() => opened.Count == 1));
             clients[1].Connect(Loopback.Host, server.Port);
             Assert.True(Loopback.Until(() => opened.Count == 2));
             clients[2].Connect(Loopback.Host, server.Port);
@@ -107,11 +108,11 @@ public class TcpTests
             Assert.Equal(2, opened.Count);
 
             clients[0].Close();
-            Assert.True(Loopback.Until(() => closed.Count == 1));
+            Assert.True(Loopback.Until(() => closed.Contains(opened.First())));
 
             server.End();
             Assert.True(Loopback.Until(() => clientClosed.ContainsKey(clients[1])));
-            Assert.Equal(2, closed.Distinct().Count());
+            Assert.True(Loopback.Until(() => closed.Distinct().Count() == 2));
         }
         finally
         {

@@ -329,7 +329,6 @@ namespace TCPServerClient
                                     if(noAttributes) { fileTransfer.fis.Seek(0, SeekOrigin.Begin); }
                                 }
 
-                                fileTransfer.fileSendingThread = new FileSendingThread(this, fileTransfer, cc, id);
                                 #endregion
                                 break;
                             case 2:
@@ -365,6 +364,11 @@ namespace TCPServerClient
                         bb.PutInt(fileDataBytes.Length);
                         bb.PutByteArray(fileDataBytes, fileDataBytes.Length);
                         cc.SystemWrite(10, bb.ToArray());
+                        if(operation == 1)
+                        {
+                            // 開始の応答より先にデータを送らない
+                            fileTransfer.fileSendingThread = new FileSendingThread(this, fileTransfer, cc, id);
+                        }
                     }
                     catch(Exception e)
                     {

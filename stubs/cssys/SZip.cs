@@ -25,9 +25,9 @@ public class SZip
     {
         try
         {
+            FileUtil.Delete(_destination);
             if (_compress)
             {
-                FileUtil.Delete(_destination);
                 if (Directory.Exists(_source))
                 {
                     ZipFile.CreateFromDirectory(_source, _destination);
@@ -38,18 +38,14 @@ public class SZip
                     archive.CreateEntryFromFile(_source, Path.GetFileName(_source));
                 }
             }
+            else if (_isFile)
+            {
+                using var archive = ZipFile.OpenRead(_source);
+                archive.Entries.Single().ExtractToFile(_destination);
+            }
             else
             {
-                FileUtil.Delete(_destination);
-                if (_isFile)
-                {
-                    using var archive = ZipFile.OpenRead(_source);
-                    archive.Entries.Single().ExtractToFile(_destination);
-                }
-                else
-                {
-                    ZipFile.ExtractToDirectory(_source, _destination);
-                }
+                ZipFile.ExtractToDirectory(_source, _destination);
             }
             return true;
         }

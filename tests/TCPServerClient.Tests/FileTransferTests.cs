@@ -117,9 +117,12 @@ public class FileTransferTests : IDisposable
         Assert.True(_client.SendFile(Local("plain.txt", [1]), "plain.txt"));
         Assert.True(_clientFiles.Saw("completed 0"));
         Assert.True(File.Exists(Path.Combine(_serverDir, "plain.txt")));
+        string full = Path.Combine(_dir, "full.txt");
+        _client.SendFile(Local("plain.txt"), full);
+        Assert.True(_clientFiles.Saw("error 1"));
+        Assert.False(File.Exists(full));
 
         _server.CanAccessFullPath = true;
-        string full = Path.Combine(_dir, "full.txt");
         Assert.True(_client.SendFile(Local("plain.txt"), full));
         Assert.True(Loopback.Until(() => File.Exists(full) && _clientFiles.Events.Count(e => e == "completed 0") == 2));
     }

@@ -160,7 +160,7 @@ namespace TCPServerClient
                     return path;
                 }
             }
-            return System.IO.Path.Combine(aliasedPath, path);
+            return System.IO.Path.Join(aliasedPath, path);
         }
         #endregion
 

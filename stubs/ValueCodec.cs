@@ -8,8 +8,31 @@ internal static class ValueCodec
 {
     private const byte ByteArrayCode = 100;
 
-    public static IEnumerable<FieldInfo> PublicFields(Type type) =>
-        type.GetFields(BindingFlags.Public | BindingFlags.Instance);
+    /// <summary>公開フィールドの名前と値</summary>
+    public static List<KeyValuePair<string, object?>> FieldValues(object obj) =>
+        obj.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance).Select(f => KeyValuePair.Create(f.Name, f.GetValue(obj))).ToList();
+
+    /// <summary>個数と、名前と値の組を書く</summary>
+    public static void WritePairs(BinaryWriter w, List<KeyValuePair<string, object?>> pairs)
+    {
+        w.Write(pairs.Count);
+        foreach (var (key, value) in pairs)
+        {
+            w.Write(key);
+            Write(w, value);
+        }
+    }
+
+    public static List<KeyValuePair<string, object?>> ReadPairs(BinaryReader r)
+    {
+        int count = r.ReadInt32();
+        var pairs = new List<KeyValuePair<string, object?>>();
+        for (int i = 0; i < count; i++)
+        {
+            pairs.Add(KeyValuePair.Create(r.ReadString(), Read(r)));
+        }
+        return pairs;
+    }
 
     /// <summary>値の型と値を書く（プリミティブ型、string、byte[]のみ）</summary>
     public static void Write(BinaryWriter w, object? value)

@@ -77,9 +77,8 @@ public class Protocol
         w.Write((byte)'P');
         w.Write(ProtocolVersion);
         w.Write(obj is PacketClass packet ? packet.Name : obj.GetType().Name);
-        var fields = ValueCodec.PublicFields(obj.GetType()).Select(f => KeyValuePair.Create(f.Name, f.GetValue(obj)));
-        WritePairs(w, fields.ToList());
-        WritePairs(w, obj is PacketClass p ? p.Values.ToList() : []);
+        ValueCodec.WritePairs(w, ValueCodec.FieldValues(obj));
+        ValueCodec.WritePairs(w, obj is PacketClass p ? p.Values.ToList() : []);
         w.Flush();
         return stream.ToArray();
     }
@@ -95,8 +94,8 @@ public class Protocol
             short version = r.ReadInt16();
             if (version != ProtocolVersion) throw new SProtocolException("Protocol version " + version + " is not " + ProtocolVersion + ".");
             string name = r.ReadString();
-            var fields = ReadPairs(r);
-            var values = ReadPairs(r);
+            var fields = ValueCodec.ReadPairs(r);
+            var values = ValueCodec.ReadPairs(r);
             if (r.BaseStream.Position != bytes.Length) throw new SProtocolException("Extra bytes after a protocol packet.");
 
             if (_classes.TryGetValue(name, out var type))
@@ -127,26 +126,5 @@ public class Protocol
         {
             throw new SProtocolException("Broken protocol packet.", e);
         }
-    }
-
-    private static void WritePairs(BinaryWriter w, List<KeyValuePair<string, object?>> pairs)
-    {
-        w.Write(pairs.Count);
-        foreach (var (key, value) in pairs)
-        {
-            w.Write(key);
-            ValueCodec.Write(w, value);
-        }
-    }
-
-    private static List<KeyValuePair<string, object?>> ReadPairs(BinaryReader r)
-    {
-        int count = r.ReadInt32();
-        var pairs = new List<KeyValuePair<string, object?>>();
-        for (int i = 0; i < count; i++)
-        {
-            pairs.Add(KeyValuePair.Create(r.ReadString(), ValueCodec.Read(r)));
-        }
-        return pairs;
     }
 }

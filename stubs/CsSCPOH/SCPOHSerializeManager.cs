@@ -35,15 +35,9 @@ public class SCPOHSerializeManager
     {
         try
         {
-            var fields = ValueCodec.PublicFields(packet.GetType()).ToList();
             _writer!.Write(packet.GetType().FullName!);
             _writer.Write(packet.PacketId);
-            _writer.Write(fields.Count);
-            foreach (var field in fields)
-            {
-                _writer.Write(field.Name);
-                ValueCodec.Write(_writer, field.GetValue(packet));
-            }
+            ValueCodec.WritePairs(_writer, ValueCodec.FieldValues(packet));
         }
         catch (Exception)
         {
@@ -78,10 +72,9 @@ public class SCPOHSerializeManager
             if (type == null || type.IsAbstract || !typeof(SPacketClass).IsAssignableFrom(type)) return null;
             var packet = (SPacketClass)Activator.CreateInstance(type)!;
             packet.PacketId = r.ReadInt16();
-            int count = r.ReadInt32();
-            for (int i = 0; i < count; i++)
+            foreach (var (field, value) in ValueCodec.ReadPairs(r))
             {
-                type.GetField(r.ReadString())!.SetValue(packet, ValueCodec.Read(r));
+                type.GetField(field)!.SetValue(packet, value);
             }
             return r.BaseStream.Position == _input!.Length ? packet : null;
         }

@@ -226,7 +226,7 @@ namespace TCPServerClient
                     {
                         try
                         {
-                            transfer.fis = new FileStream((string)file, FileMode.Open);
+                            transfer.fis = new FileStream((string)file, FileMode.Open, FileAccess.Read);
                         }
                         catch (FileNotFoundException)
                         {
@@ -298,7 +298,7 @@ namespace TCPServerClient
                                         {
                                             transfer.fos = new FileStream(tmpPath.SlashedFullPath, FileMode.Create);
                                         }
-                                        catch (FileNotFoundException)
+                                        catch (IOException)
                                         {
                                             // 受信ファイルのオープンに失敗し、転送を終了する
                                             if (transfer != null && _iReceivedFilePacket != null)
@@ -307,6 +307,8 @@ namespace TCPServerClient
                                                     "Failed to create file '" + (string)tmpPath + "'", this,
                                                     key, transfer.path, transfer.fileData);
                                             }
+                                            _fileTransfers.TryRemove(key, out transfer);
+                                            return;
                                         }
                                     }
                                 }
@@ -398,7 +400,7 @@ namespace TCPServerClient
 
                                 }
                             }
-                            if (_iReceivedFilePacket != null)
+                            if (_iReceivedFilePacket != null && transfer != null)
                             {
                                 _iReceivedFilePacket.OnCompletedFileTransfer((int)FTP_OPER.UPLOAD, this, key, transfer.path, transfer.fileData, rPacket);
                             }
@@ -468,7 +470,7 @@ namespace TCPServerClient
                         long key = bb.GetLong();
                         int uploadBulkNo = bb.GetInt();
                         float process = bb.GetFloat();
-                        FileTransfer transfer = _fileTransfers[key];
+                        if (!_fileTransfers.TryGetValue(key, out FileTransfer transfer)) break;  // 取り除かれた転送への遅れた通知
                         transfer.uploadBulkNo = uploadBulkNo;
                         if (_iReceivedFilePacket != null)
                         {
@@ -490,6 +492,7 @@ namespace TCPServerClient
                             if (transfer != null)
                             {
                                 PSystemFileData fileData = transfer.fileData;
+                                transfer.fos.SetLength(transfer.fos.Position);  // 前からあったファイルの残りを切り捨てる
                                 transfer.fos.Close();
                                 if (fileData.isCompressed)
                                 {
@@ -662,6 +665,9 @@ namespace TCPServerClient
                         _parent.SystemWrite((byte)TCPSystemCommand.ProgressFileTransfer, _buffer, len + 8 + 4);
                         while (_fileTransfer.bulkNo >= _fileTransfer.uploadBulkNo)
                         {
+                            // 転送がエラーで取り除かれたか、接続が切れたら送るのをやめる
+                            if (!_parent._fileTransfers.ContainsKey(_id)) return;
+                            if (!_parent.IsConnected) throw new IOException("Connection closed.");
                             Thread.Sleep(1);
                         }
                         this._fileTransfer.bulkNo++;
@@ -688,7 +694,7 @@ namespace TCPServerClient
                 {
                     try
                     {
-                        _fileTransfer.fis.Close();
+                        _fileTransfer.fis?.Close();
                     }
                     catch (IOException e)
                     {

@@ -194,7 +194,7 @@ public class TCPServer
     {
         if (_clientConnectionIP.ContainsKey(ip))
         {
-            return _clientConnectionIP[ip];
+            return _clientConnectionIP.GetValueOrDefault(ip);      // 確認の後に切断されていてもnullを返す
         }
         else
         {
@@ -460,9 +460,8 @@ public class TCPServer
         catch (OperationCanceledException)
         {
             _clientConnection.TryRemove(cs.SendTask, out _);   // 送信タスクをremove
-            if (_clientConnectionIP.ContainsKey(cs.IP!))
+            if (_clientConnectionIP.TryRemove(cs.IP!, out _))   // 先に取り除いたスレッドだけが閉じる
             {
-                _clientConnectionIP.TryRemove(cs.IP!, out _);
                 if (ClosedClientConnection != null)
                 {
                     ClosedClientConnection(this, cs);
@@ -473,9 +472,8 @@ public class TCPServer
         catch (SocketException se)
         {
             _clientConnection.TryRemove(cs.SendTask, out _);   // 送信タスクをremove
-            if (_clientConnectionIP.ContainsKey(cs.IP!))
+            if (_clientConnectionIP.TryRemove(cs.IP!, out _))
             {
-                _clientConnectionIP.TryRemove(cs.IP!, out _);
                 cs.ClientSocket.Close();
                 if (NetworkError != null)
                 {
@@ -483,12 +481,11 @@ public class TCPServer
                 }
             }
         }
-        catch (IOException)
+        catch (Exception e) when (e is IOException || e is ObjectDisposedException)
         {
             _clientConnection.TryRemove(cs.SendTask, out _);   // 送信タスクをremove
-            if (_clientConnectionIP.ContainsKey(cs.IP!))
+            if (_clientConnectionIP.TryRemove(cs.IP!, out _))
             {
-                _clientConnectionIP.TryRemove(cs.IP!, out _);
                 if (ClosedClientConnection != null)
                 {
                     ClosedClientConnection(this, cs);
@@ -524,12 +521,17 @@ public class TCPServer
 				if (networkStream.DataAvailable)         // 受信データがあるとき
 				{
 					var n = networkStream.Read(bytes, 0, 4);   // まずはデータ長情報を取得（ブロック）
+					if (n < 4)                                 // 分かれて届いたときは残りを待つ
+					{
+						networkStream.ReadExactly(bytes, n, 4 - n);
+						n = 4;
+					}
 					ds = 0;
 					if (n >= 4)
 					{
 						var ts = BitConverter.ToInt32(bytes, 0);               // データ長情報から受信すべきデータ数
-						if (ts >= BasicDefinitions.DefaultMaxReceiveBufferSize)   
-						{                                          // 受信バッファの範囲超えならスレッド終了
+						if (ts < BasicDefinitions.PacketSizeBytes || ts >= BasicDefinitions.DefaultMaxReceiveBufferSize)
+						{                                          // 受信バッファの範囲外ならスレッド終了
 							cs.Close();
 							break;
 						}
@@ -540,6 +542,7 @@ public class TCPServer
 							task.Polling();	// キャンセルされてたらthrowする
 							var rsize = Math.Min(RS - ds, ts);
 							n = networkStream.Read(receiveBuffer, ds, rsize);
+							if (n == 0) throw new EndOfStreamException();   // 途中で切断された
 							ts -= n; ds += n;
 						}
 						// データ受信終了
@@ -584,9 +587,8 @@ public class TCPServer
         catch (OperationCanceledException)
         {
             _clientConnection.TryRemove(cs.ReceiveTask, out _);
-            if (_clientConnectionIP.ContainsKey(cs.IP!))
+            if (_clientConnectionIP.TryRemove(cs.IP!, out _))   // 先に取り除いたスレッドだけが閉じる
             {
-                _clientConnectionIP.TryRemove(cs.IP!, out _);
                 if (ClosedClientConnection != null)
                 {
                     ClosedClientConnection(this, cs);
@@ -597,9 +599,8 @@ public class TCPServer
         catch (IOException)
         {
             _clientConnection.TryRemove(cs.ReceiveTask, out _);
-            if (_clientConnectionIP.ContainsKey(cs.IP!))
+            if (_clientConnectionIP.TryRemove(cs.IP!, out _))
             {
-                _clientConnectionIP.TryRemove(cs.IP!, out _);
                 if (ClosedClientConnection != null)
                 {
                     ClosedClientConnection(this, cs);
@@ -614,9 +615,8 @@ public class TCPServer
                 throw;
             }
             _clientConnection.TryRemove(cs.ReceiveTask, out _);
-            if (_clientConnectionIP.ContainsKey(cs.IP!))
+            if (_clientConnectionIP.TryRemove(cs.IP!, out _))
             {
-                _clientConnectionIP.TryRemove(cs.IP!, out _);
                 cs.ClientSocket.Close();
                 if (NetworkError != null)
                 {

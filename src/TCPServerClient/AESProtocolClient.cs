@@ -67,6 +67,7 @@ public class AESProtocolClient : AESTCPClient
 
     public AESProtocolClient(int port = 50000) : base(port)
     {
+        ProtocolVersion = 3;
     }
     public short ProtocolVersion
     {
@@ -83,7 +84,6 @@ public class AESProtocolClient : AESTCPClient
 
     public override void Connect(string host, int port = 50000)
     {
-        ProtocolVersion = 3;
         Protocol.SetAutoPacketClass(typeof(APacket));
         base.Connect(host, port);
     }
@@ -284,7 +284,7 @@ public class AESProtocolClient : AESTCPClient
         {
             Interlocked.Exchange(ref _nextPacketId, 1);
         }
-        return (short)id;
+        return (short)((id - 1) % 32767 + 1);  // 同時に呼ばれて32767を超えても1から数え直す
     }
     /// <summary>
     /// 返信用パケットIdを取得する(-2～-32767)。
@@ -296,7 +296,7 @@ public class AESProtocolClient : AESTCPClient
         {
             Interlocked.Exchange(ref _nextReplyPacketId, 2);
         }
-        return (short)-id;
+        return (short)-((id - 2) % 32765 + 2);  // 同時に呼ばれて32766を超えても負のIdのまま
     }
     protected void ProcessReplayPacket(APacket packet, short packetId)
     {

@@ -16,6 +16,7 @@ public class AESProtocolServer : AESTCPServer
     public AESProtocolServer(int port = 50000) : base(port)
     {
         Protocol.SetAutoPacketClass(typeof(APacket));
+        ProtocolVersion = 3;
     }
 
     public short ProtocolVersion
@@ -31,7 +32,6 @@ public class AESProtocolServer : AESTCPServer
     public static void AddProtocolClass(Type type) => Protocol.AddProtocolClass(type);
     public override void Start()
     {
-        ProtocolVersion = 3;
         Protocol.SetAutoPacketClass(typeof(APacket));
         base.Start();
     }

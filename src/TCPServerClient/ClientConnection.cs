@@ -162,6 +162,6 @@ public class ClientConnection
 		int val = Interlocked.Increment(ref _nextPacketId);
 		if(val >= 0x7fff)
 			Interlocked.Exchange(ref _nextPacketId, 1);
-		return (short)val;
+		return (short)((val - 1) % 0x7fff + 1);	// 同時に呼ばれて0x7fffを超えても1から数え直す
 	}
 }

@@ -208,10 +208,8 @@ public class TCPClient
 				}
 			}
 		} catch(OperationCanceledException) {
-			if(_client != null) {
-				Closed?.Invoke(this);
-			}
 			if(Interlocked.Exchange(ref _sendTask, null) == null) {	// 後に終わったスレッドが閉じる
+				Closed?.Invoke(this);
 				_client!.Close();
 				_client = null;
 			}
@@ -253,15 +251,26 @@ public class TCPClient
 				task.Polling();
 				if(stream.DataAvailable) {
 					int ds = stream.Read(sizeBuf, 0, 4);
+					if(ds < 4) {	// ヘッダーが分かれて届いたときは残りを待つ
+						stream.ReadExactly(sizeBuf, ds, 4 - ds);
+						ds = 4;
+					}
 					timeTick = 0;
 					if(ds >= 4) {
 						int realpacketsize = BitConverter.ToInt32(sizeBuf, 0);
+						if(realpacketsize < 4 || realpacketsize >= BasicDefinitions.DefaultMaxReceiveBufferSize) {	// 受信バッファの範囲外なら切断する
+							Close();
+							continue;
+						}
 						int packetsize = realpacketsize;
 						byte[] recvdata = new byte[realpacketsize];
 						while(realpacketsize > 0) {
 							task.Polling();
 							int rd = Math.Min(packetsize - timeTick, realpacketsize);
 							ds = stream.Read(recvdata, timeTick, rd);
+							if(ds == 0) {	// 途中で切断された
+								throw new EndOfStreamException();
+							}
 							realpacketsize -= ds;
 							timeTick += ds;
 						}
@@ -289,10 +298,8 @@ public class TCPClient
 				}
 			}
 		} catch(OperationCanceledException) {
-			if(_client != null) {
-				Closed?.Invoke(this);
-			}
 			if(Interlocked.Exchange(ref _sendTask, null) == null) {	// 後に終わったスレッドが閉じる
+				Closed?.Invoke(this);
 				_client!.Close();
 				_client = null;
 			}

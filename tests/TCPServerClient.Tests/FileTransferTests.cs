@@ -45,7 +45,7 @@ public class FileTransferTests : IDisposable
         Assert.Contains("progress 0", _clientFiles.Events);
         Assert.Equal(["start 0", "progress 0", "completed 0"], _serverFiles.Events);
 
-        Assert.True(_client.ReceiveFile("@files/up.txt", Local("down.txt")));
+        Assert.True(_client.ReceiveFile("@files/up.txt", Local("down.txt", new byte[10])));
         Assert.True(_clientFiles.Saw("completed 1"));
         Assert.Equal(content, File.ReadAllBytes(Local("down.txt")));
         Assert.Contains("progress 1", _clientFiles.Events);
@@ -121,10 +121,36 @@ public class FileTransferTests : IDisposable
         _client.SendFile(Local("plain.txt"), full);
         Assert.True(_clientFiles.Saw("error 1"));
         Assert.False(File.Exists(full));
+        // 別名のフォルダの外は指せない
+        _client.SendFile(Local("plain.txt"), "@files/../escaped.txt");
+        Assert.True(_clientFiles.Saw("error 4"));
+        Assert.False(File.Exists(Local("escaped.txt")));
 
         _server.CanAccessFullPath = true;
         Assert.True(_client.SendFile(Local("plain.txt"), full));
         Assert.True(Loopback.Until(() => File.Exists(full) && _clientFiles.Events.Count(e => e == "completed 0") == 2));
+    }
+
+    [Fact]
+    public void ServerWithoutCallbackStillTransfers()
+    {
+        _server.ReceivedFilePacket = null;
+        File.WriteAllBytes(Path.Combine(_serverDir, "plain.txt"), [1, 2]);
+        Assert.True(_client.ReceiveFile("@files/plain.txt", Local("plain-back.txt")));
+        Assert.True(_clientFiles.Saw("completed 1"));
+        Assert.Equal([1, 2], File.ReadAllBytes(Local("plain-back.txt")));
+    }
+
+    [Fact]
+    public void UploadWaitingForTheServerStopsWhenTheConnectionCloses()
+    {
+        using var release = new ManualResetEventSlim();
+        _serverFiles.Progress = id => release.Wait(10000);
+        _client.SendFile(Local("stalled.txt", [1]), "@files/stalled.txt");
+        Assert.True(Loopback.Until(() => _serverFiles.Events.Contains("progress 0")));
+        _client.Close();
+        Assert.True(_clientFiles.Saw("error 1"));
+        release.Set();
     }
 
     [Fact]
@@ -152,5 +178,11 @@ public class FileTransferTests : IDisposable
         Assert.True(FileTransferCommand.IsSuccess(FileTransferCommand.FtStartCommandSucceeded));
         Assert.False(FileTransferCommand.IsSuccess(FileTransferCommand.FtErrorFileNotFound));
         Assert.False(FileTransferCommand.IsSuccess(11));
+
+        // 圧縮できないフォルダ（リンク先のないリンクを含む）
+        string folder = Directory.CreateDirectory(Local("linked")).FullName;
+        File.CreateSymbolicLink(Path.Combine(folder, "gone.bin"), Local("gone.bin"));
+        _client.SendFile(folder, "@files/linked");
+        Assert.True(_clientFiles.Saw("error 1"));
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Net;
 using System.Net.Sockets;
 using Xunit;
 
@@ -118,6 +119,59 @@ public class TcpTests
         {
             foreach (var client in clients) client.Close();
             server.End();
+        }
+    }
+
+    [Fact]
+    public void SplitSizeHeadersArriveWholeAndBadSizesClose()
+    {
+        // サイズヘッダを2バイトずつ分けて送る
+        static byte[] Frame(int size, params byte[] body) => [.. BitConverter.GetBytes(size), .. body];
+        static void SendSplit(TcpClient raw, byte[] frame)
+        {
+            raw.NoDelay = true;
+            raw.GetStream().Write(frame, 0, 2);
+            Thread.Sleep(200);
+            raw.GetStream().Write(frame, 2, frame.Length - 2);
+        }
+        byte[] packet = Frame(6, 0, 0, 0, 0, 7, 8);
+
+        var server = new TCPServer(Loopback.FreePort());
+        var serverGot = new ConcurrentQueue<byte[]>();
+        var closed = new ConcurrentQueue<ClientConnection>();
+        server.ReceivedRawPacket = (s, c, p) => { serverGot.Enqueue(p); return true; };
+        server.ClosedClientConnection += (s, c) => closed.Enqueue(c);
+        server.Start();
+        var rawServer = new TcpListener(IPAddress.Loopback, 0);
+        rawServer.Start();
+        var client = new TCPClient();
+        var clientGot = new ConcurrentQueue<byte[]>();
+        bool clientClosed = false;
+        client.ReceivedRawPacket = (c, p) => { clientGot.Enqueue(p); return true; };
+        client.Closed += c => clientClosed = true;
+        using var raw = new TcpClient();
+        try
+        {
+            raw.Connect(Loopback.Host, server.Port);
+            SendSplit(raw, packet);
+            Assert.True(Loopback.Until(() => serverGot.Count == 1));
+            Assert.Equal(new byte[] { 7, 8 }, serverGot.Single());
+            raw.GetStream().Write(Frame(0));
+            Assert.True(Loopback.Until(() => closed.Count == 1));
+
+            client.Connect(Loopback.Host, ((IPEndPoint)rawServer.LocalEndpoint).Port);
+            using var toClient = rawServer.AcceptTcpClient();
+            SendSplit(toClient, packet);
+            Assert.True(Loopback.Until(() => clientGot.Count == 1));
+            Assert.Equal(new byte[] { 7, 8 }, clientGot.Single());
+            toClient.GetStream().Write(Frame(-1));
+            Assert.True(Loopback.Until(() => clientClosed));
+        }
+        finally
+        {
+            client.Close();
+            server.End();
+            rawServer.Stop();
         }
     }
 }

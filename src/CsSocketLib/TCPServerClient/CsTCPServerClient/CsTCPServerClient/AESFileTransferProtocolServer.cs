@@ -160,7 +160,11 @@ namespace TCPServerClient
                     return path;
                 }
             }
-            return System.IO.Path.Join(aliasedPath, path);
+            string joinedPath = System.IO.Path.Join(aliasedPath, path);
+            // 別名のフォルダの外を指すパス（".."など）は変換できない
+            string relativePath = System.IO.Path.GetRelativePath(aliasedPath, joinedPath);
+            if(relativePath == ".." || relativePath.StartsWith(".." + System.IO.Path.DirectorySeparatorChar) || System.IO.Path.IsPathRooted(relativePath)) { return null; }
+            return joinedPath;
         }
         #endregion
 
@@ -202,6 +206,7 @@ namespace TCPServerClient
                         {
                             path = _iReceivedFilePacket.OnStartFileTransfer(operation, this, id, cc, path, fileData, out resultFileData);
                         }
+                        resultFileData ??= new PSystemFileData();   // コールバックが結果を返さないときは空の結果を返す
 
                         if(operation == 0)
                         {
@@ -298,7 +303,7 @@ namespace TCPServerClient
                                 resultFileData.size = fileTransfer.size;
                                 try
                                 {
-                                    fileTransfer.fis = new FileStream(f.SlashedFullPath, FileMode.Open);
+                                    fileTransfer.fis = new FileStream(f.SlashedFullPath, FileMode.Open, FileAccess.Read);
                                 }
                                 catch(Exception)
                                 {
@@ -372,6 +377,8 @@ namespace TCPServerClient
                     }
                     catch(Exception e)
                     {
+                        fileTransfer?.fos?.Close();
+                        fileTransfer?.fis?.Close();
                         byte errorCode;
                         string[] commands = e.Message.Split(':');
                         switch(commands[0])
@@ -502,7 +509,7 @@ namespace TCPServerClient
                     long id4 = parameter2.GetLong();
                     int processedBulkNo = parameter2.GetInt();
                     float progress2 = parameter2.GetFloat();
-                    FileTransfer fileTransfer3 = _fileTransfers[id4];
+                    if(!_fileTransfers.TryGetValue(id4, out FileTransfer fileTransfer3)) { break; }   // 終わった転送への遅れた通知
                     fileTransfer3.uploadBulkNo = processedBulkNo;
                     if(_iReceivedFilePacket != null)
                     {
@@ -763,6 +770,9 @@ namespace TCPServerClient
 
                         while(_fileTransfer.bulkNo >= _fileTransfer.uploadBulkNo)
                         {
+                            // 転送がエラーで取り除かれたか、接続が切れたら送るのをやめる
+                            if(!_parent._fileTransfers.ContainsKey(_id)) { return; }
+                            if(_parent.GetClientConnection(_clientConnection.IP) != _clientConnection) { throw new IOException("Connection closed."); }
                             Thread.Sleep(1);
                         }
                         ++_fileTransfer.bulkNo;
@@ -792,7 +802,7 @@ namespace TCPServerClient
 
                     _clientConnection.SystemWrite(9, bb.ToArray());
                 }
-                catch(IOException)
+                catch(Exception e) when(e is IOException || e is ObjectDisposedException)
                 {
                     ByteBuffer bb = new ByteBuffer(9);
                     bb.PutByte(1);

@@ -269,7 +269,7 @@ public class TCPClient
 							int rd = Math.Min(packetsize - timeTick, realpacketsize);
 							ds = stream.Read(recvdata, timeTick, rd);
 							if(ds == 0) {	// 途中で切断された
-								throw new EndOfStreamException();
+								Close();
 							}
 							realpacketsize -= ds;
 							timeTick += ds;

@@ -435,14 +435,14 @@ namespace TCPServerClient
                                 transfer.updateTime = SProc.GetMillis();
                                 // processSizeに描いてあるレンジスと、送信されてきたレンジスは同じです
                                 transfer.processSize += len;
-                                double ppp = ((double)transfer.processSize / (double)transfer.size);
+                                double progress = ((double)transfer.processSize / (double)transfer.size);
                                 if (_iReceivedFilePacket != null && transfer.size > 0)
                                 {
-                                    _iReceivedFilePacket.OnProgressFileTransfer((int)FTP_OPER.DOWNLOAD, this, key, transfer.path, transfer.fileData, ppp);
+                                    _iReceivedFilePacket.OnProgressFileTransfer((int)FTP_OPER.DOWNLOAD, this, key, transfer.path, transfer.fileData, progress);
                                 }
                                 // サーバーへ送信する
                                 transfer.uploadProgressPacket.PutInt(++transfer.bulkNo, 8);
-                                transfer.uploadProgressPacket.PutFloat((float)ppp, 12);
+                                transfer.uploadProgressPacket.PutFloat((float)progress, 12);
                                 SystemWrite((byte)TCPSystemCommand.UploadProgressFileTransfer, transfer.uploadProgressPacket.ToArray(), -1, false);
                             }
                             else

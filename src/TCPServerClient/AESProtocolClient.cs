@@ -107,8 +107,8 @@ public class AESProtocolClient : AESTCPClient
         {
             try
             {
-                byte[] header = _wprotocol.ProtocolToBytesNoCompress(pkt);
-                Write(header, -1, crypt);
+                byte[] bytes = _wprotocol.ProtocolToBytesNoCompress(pkt);
+                Write(bytes, -1, crypt);
             }
             catch (SProtocolException exp)
             {
@@ -133,10 +133,10 @@ public class AESProtocolClient : AESTCPClient
             if (pkt.PacketId == 0) pkt.PacketId = GetNextPacketId();
             _wsprotocol.SerializeOpenNoCompress();
             _wsprotocol.WritePacket(pkt);
-            byte[] header = _wsprotocol.Close();
-            if (header != null)
+            byte[] bytes = _wsprotocol.Close();
+            if (bytes != null)
             {
-                Write(header, -1, crypt);
+                Write(bytes, -1, crypt);
             }
             else
             {
@@ -148,13 +148,13 @@ public class AESProtocolClient : AESTCPClient
     {
         short packetId = GetNextReplyPacketId();
         pkt.packetId = packetId;
-        WriteFroReplying(pkt, callback, pkt.cipher, packetId);
+        WriteForReplying(pkt, callback, pkt.cipher, packetId);
     }
     public void WriteForReplying(APacket pkt, Action<APacket, APacket> callback)
     {
         short packetId = GetNextReplyPacketId();
         pkt.SetObject("packetId", packetId);
-        WriteFroReplying(pkt, callback, pkt.GetBoolean("cipher").Value, packetId);
+        WriteForReplying(pkt, callback, pkt.GetBoolean("cipher").Value, packetId);
     }
     public void WriteForReplying(SPacketClass pkt, bool crypt, Action<SPacketClass, SPacketClass> callback)
     {
@@ -167,7 +167,7 @@ public class AESProtocolClient : AESTCPClient
         _packetsForReplying.TryAdd(packetId, new PacketNode(packetId, pkt, callback));
         Write(pkt, crypt);
     }
-    protected void WriteFroReplying(Packet pkt, Action<Packet, Packet> callback, bool crypt, short packetId)
+    protected void WriteForReplying(Packet pkt, Action<Packet, Packet> callback, bool crypt, short packetId)
     {
         if (packetId >= 0 || _packetsForReplying.ContainsKey(packetId))
         {
@@ -176,7 +176,7 @@ public class AESProtocolClient : AESTCPClient
         _packetsForReplying.TryAdd(packetId, new PacketNode(packetId, pkt, callback));
         Write(pkt, crypt);
     }
-    protected void WriteFroReplying(APacket pkt, Action<APacket, APacket> acallback, bool crypt, short packetId)
+    protected void WriteForReplying(APacket pkt, Action<APacket, APacket> acallback, bool crypt, short packetId)
     {
         if (packetId >= 0 || _packetsForReplying.ContainsKey(packetId))
         {
@@ -204,7 +204,7 @@ public class AESProtocolClient : AESTCPClient
                 short packetId = spacket.PacketId;
                 if (packetId < 0)
                 {
-                    ProcessReplayPacket(spacket, packetId);
+                    ProcessReplyPacket(spacket, packetId);
                     return true;
                 }
                 else
@@ -228,7 +228,7 @@ public class AESProtocolClient : AESTCPClient
                             short packetId = apacket.GetShort("packetId").Value;
                             if (packetId < 0)
                             {
-                                ProcessReplayPacket(apacket, packetId);
+                                ProcessReplyPacket(apacket, packetId);
                                 return true;
                             }
                             else
@@ -245,7 +245,7 @@ public class AESProtocolClient : AESTCPClient
                             short packetId = packet.packetId;
                             if (packetId < 0)
                             {
-                                ProcessReplayPacket(packet, packetId);
+                                ProcessReplyPacket(packet, packetId);
                                 return true;
                             }
                             else
@@ -298,7 +298,7 @@ public class AESProtocolClient : AESTCPClient
         }
         return (short)-((id - 2) % 32765 + 2);  // 同時に呼ばれて32766を超えても負のIdのまま
     }
-    protected void ProcessReplayPacket(APacket packet, short packetId)
+    protected void ProcessReplyPacket(APacket packet, short packetId)
     {
         if (_packetsForReplying.ContainsKey(packetId))
         {
@@ -315,7 +315,7 @@ public class AESProtocolClient : AESTCPClient
             throw new InvalidOperationException("Received an illegal replying packet id '" + packetId.ToString() + "'.");
         }
     }
-    protected void ProcessReplayPacket(Packet packet, short packetId)
+    protected void ProcessReplyPacket(Packet packet, short packetId)
     {
         if (_packetsForReplying.ContainsKey(packetId))
         {
@@ -332,7 +332,7 @@ public class AESProtocolClient : AESTCPClient
             throw new InvalidOperationException("Received an illegal replying auto-packet id '" + packetId.ToString() + "'.");
         }
     }
-    protected void ProcessReplayPacket(SPacketClass packet, short packetId)
+    protected void ProcessReplyPacket(SPacketClass packet, short packetId)
     {
         if (_packetsForReplying.ContainsKey(packetId))
         {

@@ -43,10 +43,10 @@ public class AESProtocolServer : AESTCPServer
     {
         if (pkt[0] != 255)
         {
-            var _protocol = cc.ReadSimpleProtocol;
-            _protocol.DeserializeOpen(pkt, -1);
-            SPacketClass spacket = _protocol.ReadPacket();
-            _protocol.Close();
+            var simpleProtocol = cc.ReadSimpleProtocol;
+            simpleProtocol.DeserializeOpen(pkt, -1);
+            SPacketClass spacket = simpleProtocol.ReadPacket();
+            simpleProtocol.Close();
             if (spacket != null)
             {
                 if (ReceivedSimplePacket != null && ReceivedSimplePacket(this, cc, spacket) ||

@@ -29,7 +29,7 @@ namespace TCPServerClient
         {
             byte[] ret = base.OnPacketEncode(pkt);
             pkt = ret;
-            if (_cryptor != null && (pkt[0] & KeyBits) != 0)
+            if (_cryptor != null && (pkt[0] & TCPHeaderBit.Crypto) != 0)
             {
                 // 暗号化する
                 if (_idCode != null)
@@ -52,7 +52,7 @@ namespace TCPServerClient
         protected override byte[] OnPacketDecode(byte[] pkt)
         {
             byte[] ret = pkt;
-            if (_cryptor != null && (pkt[0] & KeyBits) != 0)
+            if (_cryptor != null && (pkt[0] & TCPHeaderBit.Crypto) != 0)
             {
                 ret = Crypto.Decrypt(_cryptor, pkt, 4, pkt.Length - 4);
                 if (_idCode != null)

@@ -41,7 +41,7 @@ namespace TCPServerClient
         {
             byte[] ret = base.OnPacketEncode(cc, pkt);
             pkt = ret;
-            if ((cc.Cryptor != null) && (pkt[0] & KeyBits) != 0)
+            if ((cc.Cryptor != null) && (pkt[0] & TCPHeaderBit.Crypto) != 0)
             {
                 // 暗号化する
                 if (_idCode != null)
@@ -64,7 +64,7 @@ namespace TCPServerClient
         protected override byte[] OnPacketDecode(ClientConnection cc, byte[] pkt)
         {
             byte[] ret = pkt;
-            if ((cc.Cryptor != null) && (pkt[0] & KeyBits) != 0)
+            if ((cc.Cryptor != null) && (pkt[0] & TCPHeaderBit.Crypto) != 0)
             {
                 // 復号する
                 ret = Crypto.Decrypt(cc.Cryptor, pkt, 4, pkt.Length - 4);

@@ -116,9 +116,9 @@ public class TCPClient
 				return pkt;
 			}
 
-			int packetSize = pkt[0] | (pkt.Length << 8);
+			int headerAndSize = pkt[0] | (pkt.Length << 8);
 			var buffer = new byte[compPkt.Length + 4];
-			Buffer.BlockCopy(BitConverter.GetBytes(packetSize), 0, buffer, 0, 4);
+			Buffer.BlockCopy(BitConverter.GetBytes(headerAndSize), 0, buffer, 0, 4);
 			Buffer.BlockCopy(compPkt, 0, buffer, 4, compPkt.Length);
 			return buffer;
 		}
@@ -241,9 +241,9 @@ public class TCPClient
 
 	protected void ReceiveThread(STask task)
 	{
-		int timeTick;
+		int receivedSize;
 		try {
-			timeTick = 0;
+			receivedSize = 0;
 			byte[] sizeBuf = new byte[4];
 			NetworkStream stream = _client!.GetStream();
 			while(true) {
@@ -255,7 +255,7 @@ public class TCPClient
 						stream.ReadExactly(sizeBuf, ds, 4 - ds);
 						ds = 4;
 					}
-					timeTick = 0;
+					receivedSize = 0;
 					if(ds >= 4) {
 						int realpacketsize = BitConverter.ToInt32(sizeBuf, 0);
 						if(realpacketsize < 4 || realpacketsize >= BasicDefinitions.DefaultMaxReceiveBufferSize) {	// 受信バッファの範囲外なら切断する
@@ -266,13 +266,13 @@ public class TCPClient
 						byte[] recvdata = new byte[realpacketsize];
 						while(realpacketsize > 0) {
 							task.Polling();
-							int rd = Math.Min(packetsize - timeTick, realpacketsize);
-							ds = stream.Read(recvdata, timeTick, rd);
+							int rd = Math.Min(packetsize - receivedSize, realpacketsize);
+							ds = stream.Read(recvdata, receivedSize, rd);
 							if(ds == 0) {	// 途中で切断された
 								Close();
 							}
 							realpacketsize -= ds;
-							timeTick += ds;
+							receivedSize += ds;
 						}
 						recvdata = OnPacketDecode(recvdata)!;
 						if(recvdata == null) {

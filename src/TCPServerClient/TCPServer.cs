@@ -243,9 +243,9 @@ public class TCPServer
             return pkt;
         }
 
-        int F4 = pkt[0] | (pkt.Length << 8);                     // F4にヘッダ+元のデータ長を合成する
+        int headerAndSize = pkt[0] | (pkt.Length << 8);          // ヘッダ+元のデータ長を合成する
         var pkt2 = new byte[outdata.Length + 4];
-        Buffer.BlockCopy(BitConverter.GetBytes(F4), 0, pkt2, 0, 4);   // 合成したデータをコピー
+        Buffer.BlockCopy(BitConverter.GetBytes(headerAndSize), 0, pkt2, 0, 4);   // 合成したデータをコピー
         Buffer.BlockCopy(outdata, 0, pkt2, 4, outdata.Length);   // 圧縮したデータをコピー
         return pkt2;
     }
@@ -262,11 +262,10 @@ public class TCPServer
         {
             return pkt;
         }
-        int F4;
-        F4 = (int)((BitConverter.ToInt32(pkt, 0) & TCPHeaderBit.CompressSize) >> TCPHeaderBit.CompressSizeShift);       // アンセットするヘッダを取り出す
+        int originalSize = (int)((BitConverter.ToInt32(pkt, 0) & TCPHeaderBit.CompressSize) >> TCPHeaderBit.CompressSizeShift);       // アンセットするヘッダを取り出す
         try
         {
-            return SLZ4.Decompress(pkt, 4, pkt.Length - 4, F4);
+            return SLZ4.Decompress(pkt, 4, pkt.Length - 4, originalSize);
         }
         catch (Exception)
         {
@@ -535,12 +534,12 @@ public class TCPServer
 							cs.Close();
 							break;
 						}
-						var RS = ts;
+						var packetSize = ts;
 						var receiveBuffer = new byte[ts];        // 受信バッファを確保して受信開始
 						while (ts > 0)
 						{
 							task.Polling();	// キャンセルされてたらthrowする
-							var rsize = Math.Min(RS - ds, ts);
+							var rsize = Math.Min(packetSize - ds, ts);
 							n = networkStream.Read(receiveBuffer, ds, rsize);
 							if (n == 0) throw new EndOfStreamException();   // 途中で切断された
 							ts -= n; ds += n;

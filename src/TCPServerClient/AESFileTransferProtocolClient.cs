@@ -278,9 +278,8 @@ namespace TCPServerClient
                                 if (transfer.operation == (int)FTP_OPER.DOWNLOAD)
                                 {
                                     // ダウンロードの場合は、ここでファイル受信のファイルハンドラを開く
-                                    PSystemFileData fileData = null;
                                     int size = buffer.GetInt();
-                                    fileData = new PSystemFileData();
+                                    PSystemFileData fileData = new PSystemFileData();
                                     fileData.FromBytes(buffer.GetByteArray(size));
                                     transfer.size = fileData.size;
                                     transfer.fileData = fileData;
@@ -474,7 +473,7 @@ namespace TCPServerClient
                         transfer.uploadBulkNo = uploadBulkNo;
                         if (_iReceivedFilePacket != null)
                         {
-                            _iReceivedFilePacket.OnProgressFileTransfer((int)FTP_OPER.UPLOAD, this, key, transfer.path, transfer.fileData, (float)process);
+                            _iReceivedFilePacket.OnProgressFileTransfer((int)FTP_OPER.UPLOAD, this, key, transfer.path, transfer.fileData, process);
                         }
                         break;
                     }
@@ -570,7 +569,7 @@ namespace TCPServerClient
             }
             foreach (long k in list)
             {
-                _fileTransfers.TryRemove(k, out FileTransfer f);
+                _fileTransfers.TryRemove(k, out _);
             }
         }
         public class FileTransfer
@@ -688,7 +687,7 @@ namespace TCPServerClient
                     {
                         _parent._iReceivedFilePacket.OnErrorFileTransfer((int)FTP_OPER.UPLOAD, 1, "'IO' Error has been occured with file transfer (" + this._id + ").", _parent, this._id, _fileTransfer.path, _fileTransfer.fileData);
                     }
-                    this._parent._fileTransfers.TryRemove(this._id, out FileTransfer g);
+                    this._parent._fileTransfers.TryRemove(this._id, out _);
                 }
                 finally
                 {

@@ -63,7 +63,7 @@ namespace TCPServerClient
             : base(port)
         {
             _timer = new System.Timers.Timer(9000);
-            _timer.Elapsed += new System.Timers.ElapsedEventHandler(TransferTimeoutTimer);
+            _timer.Elapsed += TransferTimeoutTimer;
             _timer.AutoReset = true;
             _timer.Enabled = true;
         }
@@ -229,7 +229,7 @@ namespace TCPServerClient
                                         cc.ReadSimpleProtocol.DeserializeOpen(octets, -1);
                                         SPacketClass packet = cc.ReadSimpleProtocol.ReadPacket();
                                         cc.ReadSimpleProtocol.Close();
-                                        if((object)packet != null)
+                                        if(packet != null)
                                         {
                                             if(_iReceivedFilePacket != null)
                                             {
@@ -565,8 +565,7 @@ namespace TCPServerClient
                         }
                     }
 
-                    FileTransfer removedFt;
-                    _fileTransfers.TryRemove(id5, out removedFt);
+                    _fileTransfers.TryRemove(id5, out _);
                     break;
                 #endregion
                 case TCPSystemCommand.TransferResult:
@@ -581,10 +580,6 @@ namespace TCPServerClient
                     {
                         f5 = _fileTransfers[id6];
                     }
-                    else
-                    {
-                        f5 = null;
-                    }
 
                     if(errorCode2 != 0)
                     {
@@ -592,11 +587,11 @@ namespace TCPServerClient
                         {
                             if(f5 != null)
                             {
-                                _iReceivedFilePacket.OnErrorFileTransfer(f5.operation, (byte)errorCode2, this, id6, cc, f5.path, f5.fileData);
+                                _iReceivedFilePacket.OnErrorFileTransfer(f5.operation, errorCode2, this, id6, cc, f5.path, f5.fileData);
                             }
                             else
                             {
-                                _iReceivedFilePacket.OnErrorFileTransfer(-1, (byte)errorCode2, this, id6, cc, null, null);
+                                _iReceivedFilePacket.OnErrorFileTransfer(-1, errorCode2, this, id6, cc, null, null);
                             }
                         }
 
@@ -611,7 +606,7 @@ namespace TCPServerClient
                             catch(IOException) { }
                             if(f5.operation != 0)
                             {
-                                _fileTransfers.TryRemove(id6, out FileTransfer frt);
+                                _fileTransfers.TryRemove(id6, out _);
                             }
                         }
                     }
@@ -648,7 +643,7 @@ namespace TCPServerClient
 
             foreach(long removedId in ids)
             {
-                _fileTransfers.TryRemove(removedId, out FileTransfer frt);
+                _fileTransfers.TryRemove(removedId, out _);
             }
         }
 
@@ -816,7 +811,7 @@ namespace TCPServerClient
                 }
                 finally
                 {
-                    _parent._fileTransfers.TryRemove(_id, out FileTransfer frt);
+                    _parent._fileTransfers.TryRemove(_id, out _);
                     try
                     {
                         _fileTransfer.fis.Close();

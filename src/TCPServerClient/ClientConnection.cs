@@ -123,7 +123,7 @@ public class ClientConnection
 		if(pkt.packetId == 0) {
 			pkt.packetId = GetNextPacketId();
 		}
-		Write((IProtocolBase)pkt, pkt.cipher);
+		Write(pkt, pkt.cipher);
 	}
 
 	public void Write(APacket pkt)
@@ -131,7 +131,7 @@ public class ClientConnection
 		if(pkt.GetShort("packetId") == 0) {
 			pkt.SetObject("packetId", GetNextPacketId());
 		}
-		Write((IProtocolBase)pkt, pkt.GetBoolean("cipher")!.Value);
+		Write(pkt, pkt.GetBoolean("cipher")!.Value);
 	}
 
 	public void Write(SPacketClass pkt, bool crypt)

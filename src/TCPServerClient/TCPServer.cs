@@ -336,9 +336,8 @@ public class TCPServer
                     }
                     var cs = new ClientConnection();
                     cs.ClientSocket = _serverSocket.AcceptTcpClient();  // クライアント接続のリクエストを取得（ブロック）
-                    if (this is AESProtocolServer)
+                    if (this is AESProtocolServer sv)
                     {
-                        var sv = (AESProtocolServer)this;
                         cs.ReadProtocol.ProtocolVersion = sv.ProtocolVersion;     // プロトコルバージョンを設定
                         cs.WriteProtocol.ProtocolVersion = sv.ProtocolVersion;     // プロトコルバージョンを設定
                     }

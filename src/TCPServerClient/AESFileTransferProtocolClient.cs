@@ -13,7 +13,7 @@ namespace TCPServerClient
 {
     public class AESFileTransferProtocolClient : AESProtocolClient
     {
-        public const long DEFAULT_COMPRESS_FILESIZE_THRESHOLD = 8192;
+        public const long DEFAULT_COMPRESS_FILESIZE_THRESHOLD = TCPFileTransferDefines.DefaultCompressFilesizeThreshold;
 
         protected IReceivedFilePacketClient _iReceivedFilePacket;
 
@@ -21,12 +21,12 @@ namespace TCPServerClient
         private SRandom _random = new SRandom();
         private HashSet<String> _nonCompressedExtensions = new HashSet<String>();
         private long _compressFileSizeThreshold = DEFAULT_COMPRESS_FILESIZE_THRESHOLD;
-        private int _fileBulkSize = (1024 * 1023);
+        private int _fileBulkSize = BasicDefinitions.DefaultMaxReceiveBufferSize - TCPFileTransferDefines.FileBulkSizeSubtractValueFromReceiveBufferSize;
         private System.Timers.Timer _timer;
         private Boolean _defaultFileAttributesAddition;
         private Boolean _isAllUploadFileNoCompress;
 
-        public AESFileTransferProtocolClient(int port = 50000)
+        public AESFileTransferProtocolClient(int port = DefaultPort)
             : base(port)
         {
             _timer = new System.Timers.Timer(9000);
@@ -270,7 +270,7 @@ namespace TCPServerClient
                         {
                             transfer = _fileTransfers[key];
                         }
-                        if (status == 0x0a)
+                        if (status == FileTransferCommand.FtStartCommandSucceeded)
                         {
                             if (transfer != null)
                             {
@@ -324,27 +324,27 @@ namespace TCPServerClient
                             return;
                         }
                         // エラー
-                        else if (status != 0)
+                        else if (status != FileTransferCommand.FtSucceeded)
                         {
                             String message = "";
                             switch (status)
                             {
-                                case 0x01:
+                                case FileTransferCommand.FtErrorIO:
                                     message = "'IO' ";
                                     break;
-                                case 0x03:
+                                case FileTransferCommand.FtErrorFileNotFound:
                                     message = "'File not found' ";
                                     break;
-                                case 0x02:
+                                case FileTransferCommand.FtErrorFileExistAlready:
                                     message = "'File is already exist' ";
                                     break;
-                                case 0x04:
+                                case FileTransferCommand.FtErrorAliasNotFound:
                                     message = "'Aleas not found' ";
                                     break;
-                                case 0x06:
+                                case FileTransferCommand.FtErrorPacket:
                                     message = "'Error packet' ";
                                     break;
-                                case 0x08:
+                                case FileTransferCommand.FtErrorUnknown:
                                     message = "'Error unknown' ";
                                     break;
                                 default:
@@ -452,12 +452,12 @@ namespace TCPServerClient
                         catch (Exception)
                         {
                             ByteBuffer gb = new ByteBuffer(9);
-                            gb.PutByte(1);
+                            gb.PutByte(FileTransferCommand.FtErrorIO);
                             gb.PutLong(key);
                             this.SystemWrite((byte)TCPSystemCommand.TransferResult, gb.ToArray());
                             if (_iReceivedFilePacket != null)
                             {
-                                _iReceivedFilePacket.OnErrorFileTransfer(1, 1,
+                                _iReceivedFilePacket.OnErrorFileTransfer((int)FTP_OPER.DOWNLOAD, FileTransferCommand.FtErrorIO,
                                     "'IO' Error has been occured with file transfer (" + key + ").", this, key, transfer?.path, transfer?.fileData);
                             }
                         }
@@ -526,12 +526,12 @@ namespace TCPServerClient
                         catch (Exception)
                         {
                             ByteBuffer gb = new ByteBuffer(9);
-                            gb.PutByte(1);
+                            gb.PutByte(FileTransferCommand.FtErrorIO);
                             gb.PutLong(key);
                             this.SystemWrite((byte)TCPSystemCommand.TransferResult, gb.ToArray());
                             if (_iReceivedFilePacket != null)
                             {
-                                _iReceivedFilePacket.OnErrorFileTransfer(1, 1,
+                                _iReceivedFilePacket.OnErrorFileTransfer((int)FTP_OPER.DOWNLOAD, FileTransferCommand.FtErrorIO,
                                     "'IO' Error has been occured with file transfer (" + key + ").", this, key, transfer?.path, transfer?.fileData);
                             }
                             _fileTransfers.TryRemove(key, out transfer);
@@ -550,7 +550,7 @@ namespace TCPServerClient
             {
                 FileTransfer transfer = entry.Value;
                 if (transfer.operation == (int)FTP_OPER.DOWNLOAD
-                    && (SProc.GetMillis() - transfer.updateTime) > 20000)
+                    && (SProc.GetMillis() - transfer.updateTime) > FileTransferCommand.FileTransferTimeout)
                 {
                     if (_iReceivedFilePacket != null)
                     {
@@ -680,12 +680,12 @@ namespace TCPServerClient
                 catch (IOException)
                 {
                     ByteBuffer gb = new ByteBuffer(9);
-                    gb.PutByte(1);
+                    gb.PutByte(FileTransferCommand.FtErrorIO);
                     gb.PutLong(this._id);
                     _parent.SystemWrite((byte)TCPSystemCommand.TransferResult, gb.ToArray());
                     if (_parent._iReceivedFilePacket != null)
                     {
-                        _parent._iReceivedFilePacket.OnErrorFileTransfer((int)FTP_OPER.UPLOAD, 1, "'IO' Error has been occured with file transfer (" + this._id + ").", _parent, this._id, _fileTransfer.path, _fileTransfer.fileData);
+                        _parent._iReceivedFilePacket.OnErrorFileTransfer((int)FTP_OPER.UPLOAD, FileTransferCommand.FtErrorIO, "'IO' Error has been occured with file transfer (" + this._id + ").", _parent, this._id, _fileTransfer.path, _fileTransfer.fileData);
                     }
                     this._parent._fileTransfers.TryRemove(this._id, out _);
                 }

@@ -41,7 +41,7 @@ namespace TCPServerClient
         /// <summary>
         /// File bulk size
         /// </summary>
-        private int _fileBulkSize = 1024 * 1023;
+        private int _fileBulkSize = BasicDefinitions.DefaultMaxReceiveBufferSize - TCPFileTransferDefines.FileBulkSizeSubtractValueFromReceiveBufferSize;
 
         /// <summary>
         /// It returns a error if the file already exists on server
@@ -59,7 +59,7 @@ namespace TCPServerClient
         /// Constructs an object of this class
         /// </summary>
         /// <param name="port">a port number(default is 50000)</param>
-        public AESFileTransferProtocolServer(int port = 50000)
+        public AESFileTransferProtocolServer(int port = DefaultPort)
             : base(port)
         {
             _timer = new System.Timers.Timer(9000);
@@ -152,8 +152,8 @@ namespace TCPServerClient
             {
                 if(!_canAccessFullPath)
                 {
-                    if(!_aliases.ContainsKey("*default*")) { return null; }
-                    aliasedPath = _aliases["*default*"];
+                    if(!_aliases.ContainsKey(TCPFileTransferDefines.DefaultAliasName)) { return null; }
+                    aliasedPath = _aliases[TCPFileTransferDefines.DefaultAliasName];
                 }
                 else
                 {
@@ -208,7 +208,7 @@ namespace TCPServerClient
                         }
                         resultFileData ??= new PSystemFileData();   // コールバックが結果を返さないときは空の結果を返す
 
-                        if(operation == 0)
+                        if(operation == FileTransferCommand.SOP_Receive)
                         {
                             int packetSize = bb.GetInt();
                             if(packetSize > 0)
@@ -267,7 +267,7 @@ namespace TCPServerClient
 
                         switch(operation)
                         {
-                            case 0:
+                            case FileTransferCommand.SOP_Receive:
                                 #region upload
                                 if(_isErrorFileExistsOnUpload && f.IsExists) { throw new System.Exception("XF:" + basicPath); }
                                 fileTransfer.size = fileSize;
@@ -284,19 +284,19 @@ namespace TCPServerClient
                                 if(fileData.fileAttributesAddition)
                                 {
                                     // It can not restore file attributes, but save their to file.
-                                    ByteBuffer bf = new ByteBuffer(20);
-                                    bf.PutByteArray(StringUtil.GetSigniture4("ATTR"), 4);
+                                    ByteBuffer bf = new ByteBuffer(TCPFileTransferDefines.FileAttributeByteLength);
+                                    bf.PutByteArray(StringUtil.GetSigniture4(TCPFileTransferDefines.FileAttributeSigniture), 4);
                                     bf.PutBool(fileData.isDir);
                                     bf.PutBool(fileData.isCompressed);
                                     bf.PutLong(fileData.originalSize.Value);
                                     bf.PutInt(fileData.optionalAttributes.HasValue ? fileData.optionalAttributes.Value : -1);
-                                    int resid = 20 - bf.Size;
+                                    int resid = TCPFileTransferDefines.FileAttributeByteLength - bf.Size;
                                     bf.PutByteArray(new byte[resid], resid);
                                     fileTransfer.fos.Write(bf.ToArray(), 0, bf.Size);
                                 }
                                 break;
                                 #endregion
-                            case 1:
+                            case FileTransferCommand.SOP_Send:
                                 #region download
                                 if(!f.IsExists) { throw new System.Exception("NF:" + basicPath); }
                                 fileTransfer.size = f.Size;
@@ -311,12 +311,12 @@ namespace TCPServerClient
                                 }
 
                                 {
-                                    byte[] signiture = new byte[20];
+                                    byte[] signiture = new byte[TCPFileTransferDefines.FileAttributeByteLength];
                                     bool noAttributes = true;
-                                    if(fileTransfer.fis.Read(signiture, 0, 20) == 20)
+                                    if(fileTransfer.fis.Read(signiture, 0, TCPFileTransferDefines.FileAttributeByteLength) == TCPFileTransferDefines.FileAttributeByteLength)
                                     {
                                         ByteBuffer bf = new ByteBuffer(signiture, 0);
-                                        if(StringUtil.CheckSigniture4(bf.GetByteArray(4), 0, "ATTR"))
+                                        if(StringUtil.CheckSigniture4(bf.GetByteArray(4), 0, TCPFileTransferDefines.FileAttributeSigniture))
                                         {
                                             PSystemFileData fd = resultFileData;
                                             fd.fileAttributesAddition = true;
@@ -325,8 +325,8 @@ namespace TCPServerClient
                                             fd.originalSize = bf.GetLong();
                                             fd.optionalAttributes = bf.GetInt();
                                             if(fd.optionalAttributes.GetValueOrDefault() == -1) { fd.optionalAttributes = null; }
-                                            fileTransfer.size -= 20;
-                                            fd.size -= 20;
+                                            fileTransfer.size -= TCPFileTransferDefines.FileAttributeByteLength;
+                                            fd.size -= TCPFileTransferDefines.FileAttributeByteLength;
                                             noAttributes = false;
                                         }
                                     }
@@ -336,7 +336,7 @@ namespace TCPServerClient
 
                                 #endregion
                                 break;
-                            case 2:
+                            case FileTransferCommand.SOP_Delete:
                                 #region delete
                                 if(!f.IsExists) { throw new System.Exception("NF:" + basicPath); }
                                 fileTransfer.size = f.Size;
@@ -356,20 +356,20 @@ namespace TCPServerClient
                                 break;
                         }
 
-                        if(operation != 2)
+                        if(operation != FileTransferCommand.SOP_Delete)
                         {
                             _fileTransfers.TryAdd(id, fileTransfer);
                         }
 
                         // OK
                         bb = new ByteBuffer(512);
-                        bb.PutByte((byte)10);
+                        bb.PutByte(FileTransferCommand.FtStartCommandSucceeded);
                         bb.PutLong(id);
                         byte[] fileDataBytes = resultFileData.ToBytes();
                         bb.PutInt(fileDataBytes.Length);
                         bb.PutByteArray(fileDataBytes, fileDataBytes.Length);
-                        cc.SystemWrite(10, bb.ToArray());
-                        if(operation == 1)
+                        cc.SystemWrite((byte)TCPSystemCommand.TransferResult, bb.ToArray());
+                        if(operation == FileTransferCommand.SOP_Send)
                         {
                             // 開始の応答より先にデータを送らない
                             fileTransfer.fileSendingThread = new FileSendingThread(this, fileTransfer, cc, id);
@@ -384,22 +384,22 @@ namespace TCPServerClient
                         switch(commands[0])
                         {
                             case "NA":
-                                errorCode = 4;
+                                errorCode = FileTransferCommand.FtErrorAliasNotFound;
                                 break;
                             case "NF":
-                                errorCode = 3;
+                                errorCode = FileTransferCommand.FtErrorFileNotFound;
                                 break;
                             case "XF":
-                                errorCode = 2;
+                                errorCode = FileTransferCommand.FtErrorFileExistAlready;
                                 break;
                             case "EP":
-                                errorCode = 6;
+                                errorCode = FileTransferCommand.FtErrorPacket;
                                 break;
                             case "EF":
-                                errorCode = 1;
+                                errorCode = FileTransferCommand.FtErrorIO;
                                 break;
                             case "ED":
-                                errorCode = 7;
+                                errorCode = FileTransferCommand.FtErrorAccessDenied;
                                 break;
                             default:
                                 throw new Exception(e.Message, e);
@@ -408,7 +408,7 @@ namespace TCPServerClient
                         ByteBuffer s = new ByteBuffer(9);
                         s.PutByte(errorCode);
                         s.PutLong(id);
-                        cc.SystemWrite(10, s.ToArray());
+                        cc.SystemWrite((byte)TCPSystemCommand.TransferResult, s.ToArray());
 
                         if(_iReceivedFilePacket != null)
                         {
@@ -436,12 +436,12 @@ namespace TCPServerClient
                     else
                     {
                         byte[] resp = new byte[9];
-                        resp[0] = 8;
+                        resp[0] = FileTransferCommand.FtErrorUnknown;
                         Buffer.BlockCopy(BitConverter.GetBytes(id2), 0, resp, 1, 8);
-                        cc.SystemWrite(10, resp);
+                        cc.SystemWrite((byte)TCPSystemCommand.TransferResult, resp);
                         if(_iReceivedFilePacket != null)
                         {
-                            _iReceivedFilePacket.OnErrorFileTransfer(0, 8, this, id2, cc, null, null);
+                            _iReceivedFilePacket.OnErrorFileTransfer(FileTransferCommand.SOP_Receive, FileTransferCommand.FtErrorUnknown, this, id2, cc, null, null);
                         }
                     }
                     break;
@@ -477,27 +477,27 @@ namespace TCPServerClient
                         double progress = (double)fileTransfer2.processSize / (double)fileTransfer2.size;
                         if(_iReceivedFilePacket != null)
                         {
-                            _iReceivedFilePacket.OnProgressFileTransfer(0, this, id3, cc, fileTransfer2.path, fileTransfer2.fileData, progress);
+                            _iReceivedFilePacket.OnProgressFileTransfer(FileTransferCommand.SOP_Receive, this, id3, cc, fileTransfer2.path, fileTransfer2.fileData, progress);
                         }
                         fileTransfer2.uploadProgressPacket.PutInt(++fileTransfer2.bulkNo, 8);
                         fileTransfer2.uploadProgressPacket.PutFloat((float)progress, 12);
-                        cc.SystemWrite(8, fileTransfer2.uploadProgressPacket.ToArray(), -1, false);
+                        cc.SystemWrite((byte)TCPSystemCommand.UploadProgressFileTransfer, fileTransfer2.uploadProgressPacket.ToArray(), -1, false);
                     }
                     catch(Exception)
                     {
                         ByteBuffer resp = new ByteBuffer(9);
-                        resp.PutByte((byte)(fileTransfer2 == null ? 8 : 1));
+                        resp.PutByte((byte)(fileTransfer2 == null ? FileTransferCommand.FtErrorUnknown : FileTransferCommand.FtErrorIO));
                         resp.PutLong(id3);
-                        cc.SystemWrite(10, resp.ToArray(), -1, true);
+                        cc.SystemWrite((byte)TCPSystemCommand.TransferResult, resp.ToArray(), -1, true);
                         if(_iReceivedFilePacket != null)
                         {
                             if(fileTransfer2 != null)
                             {
-                                _iReceivedFilePacket.OnErrorFileTransfer(0, 1, this, id3, cc, fileTransfer2.path, fileTransfer2.fileData);
+                                _iReceivedFilePacket.OnErrorFileTransfer(FileTransferCommand.SOP_Receive, FileTransferCommand.FtErrorIO, this, id3, cc, fileTransfer2.path, fileTransfer2.fileData);
                             }
                             else
                             {
-                                _iReceivedFilePacket.OnErrorFileTransfer(0, 8, this, id3, cc, null, null);
+                                _iReceivedFilePacket.OnErrorFileTransfer(FileTransferCommand.SOP_Receive, FileTransferCommand.FtErrorUnknown, this, id3, cc, null, null);
                             }
                         }
                     }
@@ -513,7 +513,7 @@ namespace TCPServerClient
                     fileTransfer3.uploadBulkNo = processedBulkNo;
                     if(_iReceivedFilePacket != null)
                     {
-                        _iReceivedFilePacket.OnProgressFileTransfer(1, this, id4, cc, fileTransfer3.path, fileTransfer3.fileData, progress2);
+                        _iReceivedFilePacket.OnProgressFileTransfer(FileTransferCommand.SOP_Send, this, id4, cc, fileTransfer3.path, fileTransfer3.fileData, progress2);
                     }
                     break;
                 #endregion
@@ -532,11 +532,11 @@ namespace TCPServerClient
                         ProtocolClass r = null;
                         if(_iReceivedFilePacket != null)
                         {
-                            r = _iReceivedFilePacket.OnCompletedFileTransfer(0, this, id5, cc, ft.path, ft.fileData);
+                            r = _iReceivedFilePacket.OnCompletedFileTransfer(FileTransferCommand.SOP_Receive, this, id5, cc, ft.path, ft.fileData);
                         }
 
                         parameter3 = new ByteBuffer(128);
-                        parameter3.PutByte(0);
+                        parameter3.PutByte(FileTransferCommand.FtSucceeded);
                         parameter3.PutLong(id5);
                         if(r != null)
                         {
@@ -551,17 +551,17 @@ namespace TCPServerClient
                             }
                         }
 
-                        cc.SystemWrite(10, parameter3.ToArray());
+                        cc.SystemWrite((byte)TCPSystemCommand.TransferResult, parameter3.ToArray());
                     }
                     catch(Exception)
                     {
                         ByteBuffer resp = new ByteBuffer(9);
-                        resp.PutByte(1);
+                        resp.PutByte(FileTransferCommand.FtErrorIO);
                         resp.PutLong(id5);
-                        cc.SystemWrite(10, resp.ToArray(), -1, true);
+                        cc.SystemWrite((byte)TCPSystemCommand.TransferResult, resp.ToArray(), -1, true);
                         if(_iReceivedFilePacket != null)
                         {
-                            _iReceivedFilePacket.OnErrorFileTransfer(0, 1, this, id5, cc, ft.path, ft.fileData);
+                            _iReceivedFilePacket.OnErrorFileTransfer(FileTransferCommand.SOP_Receive, FileTransferCommand.FtErrorIO, this, id5, cc, ft.path, ft.fileData);
                         }
                     }
 
@@ -581,7 +581,7 @@ namespace TCPServerClient
                         f5 = _fileTransfers[id6];
                     }
 
-                    if(errorCode2 != 0)
+                    if(errorCode2 != FileTransferCommand.FtSucceeded)
                     {
                         if(_iReceivedFilePacket != null)
                         {
@@ -604,7 +604,7 @@ namespace TCPServerClient
                                 if(f5.fos != null) { f5.fos.Close(); }
                             }
                             catch(IOException) { }
-                            if(f5.operation != 0)
+                            if(f5.operation != FileTransferCommand.SOP_Receive)
                             {
                                 _fileTransfers.TryRemove(id6, out _);
                             }
@@ -626,7 +626,7 @@ namespace TCPServerClient
             foreach(KeyValuePair<long, FileTransfer> pair in _fileTransfers)
             {
                 FileTransfer fileTransfer = pair.Value;
-                if(fileTransfer.operation == 0 && SProc.GetMillis() - fileTransfer.updateTime > 20000)
+                if(fileTransfer.operation == FileTransferCommand.SOP_Receive && SProc.GetMillis() - fileTransfer.updateTime > FileTransferCommand.FileTransferTimeout)
                 {
                     if(_iReceivedFilePacket != null)
                     {
@@ -761,7 +761,7 @@ namespace TCPServerClient
                     while((count = _fileTransfer.fis.Read(_buffer, 12, _parent._fileBulkSize)) > 0)
                     {
                         Buffer.BlockCopy(BitConverter.GetBytes(count), 0, _buffer, 8, 4);
-                        _clientConnection.SystemWrite(7, _buffer, count + 8 + 4);
+                        _clientConnection.SystemWrite((byte)TCPSystemCommand.ProgressFileTransfer, _buffer, count + 8 + 4);
 
                         while(_fileTransfer.bulkNo >= _fileTransfer.uploadBulkNo)
                         {
@@ -777,7 +777,7 @@ namespace TCPServerClient
                     ProtocolClass r = null;
                     if(_parent._iReceivedFilePacket != null)
                     {
-                        r = _parent._iReceivedFilePacket.OnCompletedFileTransfer(1, _parent, _id, _clientConnection, _fileTransfer.path, _fileTransfer.fileData);
+                        r = _parent._iReceivedFilePacket.OnCompletedFileTransfer(FileTransferCommand.SOP_Send, _parent, _id, _clientConnection, _fileTransfer.path, _fileTransfer.fileData);
                     }
 
                     ByteBuffer bb = new ByteBuffer(128);
@@ -795,18 +795,18 @@ namespace TCPServerClient
                         }
                     }
 
-                    _clientConnection.SystemWrite(9, bb.ToArray());
+                    _clientConnection.SystemWrite((byte)TCPSystemCommand.CompleteFileTransfer, bb.ToArray());
                 }
                 catch(Exception e) when(e is IOException || e is ObjectDisposedException)
                 {
                     ByteBuffer bb = new ByteBuffer(9);
-                    bb.PutByte(1);
+                    bb.PutByte(FileTransferCommand.FtErrorIO);
                     bb.PutLong(_id);
-                    _clientConnection.SystemWrite(10, bb.ToArray(), -1, true);
+                    _clientConnection.SystemWrite((byte)TCPSystemCommand.TransferResult, bb.ToArray(), -1, true);
 
                     if(_parent._iReceivedFilePacket != null)
                     {
-                        _parent._iReceivedFilePacket.OnErrorFileTransfer(1, 1, _parent, _id, _clientConnection, _fileTransfer.path, _fileTransfer.fileData);
+                        _parent._iReceivedFilePacket.OnErrorFileTransfer(FileTransferCommand.SOP_Send, FileTransferCommand.FtErrorIO, _parent, _id, _clientConnection, _fileTransfer.path, _fileTransfer.fileData);
                     }
                 }
                 finally

@@ -65,9 +65,9 @@ public class AESProtocolClient : AESTCPClient
     protected int _nextPacketId = 1;
     protected int _nextReplyPacketId = 2;
 
-    public AESProtocolClient(int port = 50000) : base(port)
+    public AESProtocolClient(int port = DefaultPort) : base(port)
     {
-        ProtocolVersion = 3;
+        ProtocolVersion = BasicDefinitions.PROTOCOL_VERSION;
     }
     public short ProtocolVersion
     {
@@ -82,7 +82,7 @@ public class AESProtocolClient : AESTCPClient
     public static void AddAllProtocolClasses(Assembly assembly) => Protocol.AddAllProtocolClasses(assembly);
     public static void AddProtocolClass(Type type) => Protocol.AddProtocolClass(type);
 
-    public override void Connect(string host, int port = 50000)
+    public override void Connect(string host, int port = DefaultPort)
     {
         Protocol.SetAutoPacketClass(typeof(APacket));
         base.Connect(host, port);
@@ -97,7 +97,7 @@ public class AESProtocolClient : AESTCPClient
     {
         if (size < 0) size = pkt.Length;
         byte[] array = new byte[size + 1];
-        array[0] = 255;
+        array[0] = AESProtocolDefines.NonAESProtocolPacketBits;
         Buffer.BlockCopy(pkt, 0, array, 1, size);
         this.Write(array, -1, crypt);
     }
@@ -194,7 +194,7 @@ public class AESProtocolClient : AESTCPClient
 
     protected override bool OnReceivedPacket(byte[] pkt)
     {
-        if (pkt[0] != 255)
+        if (pkt[0] != AESProtocolDefines.NonAESProtocolPacketBits)
         {
             _rsprotocol.DeserializeOpen(pkt, -1);
             SPacketClass spacket = _rsprotocol.ReadPacket();

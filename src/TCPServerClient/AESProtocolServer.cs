@@ -13,10 +13,10 @@ public class AESProtocolServer : AESTCPServer
     public Func<TCPServer, ClientConnection, APacket, bool> ReceivedAPacket;
     public Func<TCPServer, ClientConnection, IProtocolBase, bool> ReceivedProtocolPacket;
     public Func<TCPServer, ClientConnection, SPacketClass, bool> ReceivedSimplePacket;
-    public AESProtocolServer(int port = 50000) : base(port)
+    public AESProtocolServer(int port = DefaultPort) : base(port)
     {
         Protocol.SetAutoPacketClass(typeof(APacket));
-        ProtocolVersion = 3;
+        ProtocolVersion = BasicDefinitions.PROTOCOL_VERSION;
     }
 
     public short ProtocolVersion
@@ -41,7 +41,7 @@ public class AESProtocolServer : AESTCPServer
 
     protected override bool OnReceivedPacket(ClientConnection cc, byte[] pkt)
     {
-        if (pkt[0] != 255)
+        if (pkt[0] != AESProtocolDefines.NonAESProtocolPacketBits)
         {
             var simpleProtocol = cc.ReadSimpleProtocol;
             simpleProtocol.DeserializeOpen(pkt, -1);

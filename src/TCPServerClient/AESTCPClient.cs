@@ -17,7 +17,7 @@ namespace TCPServerClient
 
         public Action<TCPClient, bool> Authenticated;
 
-        public AESTCPClient(int port = 50000) : base(port)
+        public AESTCPClient(int port = DefaultPort) : base(port)
         {
         }
 
@@ -42,9 +42,9 @@ namespace TCPServerClient
 
                 ret = Crypto.Encrypt(_cryptor, ret, 0);
 
-                byte[] stmp = new byte[ret.Length + 4];
-                Buffer.BlockCopy(pkt, 0, stmp, 0, 4);
-                Buffer.BlockCopy(ret, 0, stmp, 4, ret.Length);
+                byte[] stmp = new byte[ret.Length + TCPHeaderBit.HeaderSize];
+                Buffer.BlockCopy(pkt, 0, stmp, 0, TCPHeaderBit.HeaderSize);
+                Buffer.BlockCopy(ret, 0, stmp, TCPHeaderBit.HeaderSize, ret.Length);
                 ret = stmp;
             }
             return ret;
@@ -54,7 +54,7 @@ namespace TCPServerClient
             byte[] ret = pkt;
             if (_cryptor != null && (pkt[0] & TCPHeaderBit.Crypto) != 0)
             {
-                ret = Crypto.Decrypt(_cryptor, pkt, 4, pkt.Length - 4);
+                ret = Crypto.Decrypt(_cryptor, pkt, TCPHeaderBit.HeaderSize, pkt.Length - TCPHeaderBit.HeaderSize);
                 if (_idCode != null)
                 {
                     int len = _idCode.Length;
@@ -75,13 +75,13 @@ namespace TCPServerClient
 
             switch (command)
             {
-                case 2:
+                case (byte)TCPSystemCommand.PublicKey:
                     {
                         ByteBuffer b = new ByteBuffer(pkt, 0);
                         string ver = b.GetString(Encoding.UTF8);
                         string pkey = b.GetString(Encoding.UTF8);
 
-                        string version = 3.ToString();
+                        string version = BasicDefinitions.PROTOCOL_VERSION.ToString();
                         if (ver != version)
                         {
                             // バージョンが違うときはエラーで落とす。
@@ -104,13 +104,13 @@ namespace TCPServerClient
                         s.PutByte((byte)password.Length);
                         s.PutByteArray(password);
 
-                        byte[] encryptedShareKey = Crypto.RSA.Encrypt(s.ToArray(), pkey, 4096);
+                        byte[] encryptedShareKey = Crypto.RSA.Encrypt(s.ToArray(), pkey, AESTCPServer.RSAKeySize);
 
-                        SystemWrite(3, encryptedShareKey, -1, false);
+                        SystemWrite((byte)TCPSystemCommand.EncryptedAesKey, encryptedShareKey, -1, false);
                         _cryptor = cr;
                     }
                     break;
-                case 4:
+                case (byte)TCPSystemCommand.Result:
                     {
                         // 認証はサーバーの判断なので、結果を受けるだけ。
                         bool result = pkt[0] != 0;

@@ -19,7 +19,7 @@ namespace TCPServerClient
 
         public Func<AESTCPServer, ClientConnection, string, string, bool> Authentication;
 
-        public AESTCPServer(int port = 50000) : base(port)
+        public AESTCPServer(int port = DefaultPort) : base(port)
         {
             Crypto.RSA.CreateKeys(ref _publicKey, ref _privateKey, RSAKeySize);
             NewClientConnection += OnNewClientConnection;
@@ -30,9 +30,9 @@ namespace TCPServerClient
         protected void OnNewClientConnection(TCPServer sender, ClientConnection cc)
         {
             ByteBuffer b = new ByteBuffer(8192);
-            b.PutString(3.ToString(), Encoding.UTF8);
+            b.PutString(BasicDefinitions.PROTOCOL_VERSION.ToString(), Encoding.UTF8);
             b.PutString(_publicKey, Encoding.UTF8);
-            cc.SystemWrite(2, b.Buffer, b.Size, false);
+            cc.SystemWrite((byte)TCPSystemCommand.PublicKey, b.Buffer, b.Size, false);
         }
 
         protected override bool DefaultAuthenticated => false; // AESでなければ認証済にはしない
@@ -54,9 +54,9 @@ namespace TCPServerClient
 
                 ret = Crypto.Encrypt(cc.Cryptor, ret, 0);
 
-                byte[] stmp = new byte[ret.Length + 4];
-                Buffer.BlockCopy(pkt, 0, stmp, 0, 4);
-                Buffer.BlockCopy(ret, 0, stmp, 4, ret.Length);
+                byte[] stmp = new byte[ret.Length + TCPHeaderBit.HeaderSize];
+                Buffer.BlockCopy(pkt, 0, stmp, 0, TCPHeaderBit.HeaderSize);
+                Buffer.BlockCopy(ret, 0, stmp, TCPHeaderBit.HeaderSize, ret.Length);
                 ret = stmp;
             }
             return ret;
@@ -67,7 +67,7 @@ namespace TCPServerClient
             if ((cc.Cryptor != null) && (pkt[0] & TCPHeaderBit.Crypto) != 0)
             {
                 // 復号する
-                ret = Crypto.Decrypt(cc.Cryptor, pkt, 4, pkt.Length - 4);
+                ret = Crypto.Decrypt(cc.Cryptor, pkt, TCPHeaderBit.HeaderSize, pkt.Length - TCPHeaderBit.HeaderSize);
                 if (_idCode != null)
                 {
                     int len = _idCode.Length;
@@ -87,12 +87,12 @@ namespace TCPServerClient
         {
             base.OnSystemCommand(cc, command, pkt);
 
-            if (command == 3)
+            if (command == (byte)TCPSystemCommand.EncryptedAesKey)
             {
                 if (cc.IsAuthenticated)
                 {
                     // 承認済のコネクションへの再要求
-                    cc.SystemWrite(4, new byte[1], -1, false);
+                    cc.SystemWrite((byte)TCPSystemCommand.Result, new byte[1], -1, false);
                     return;
                 }
                 // 認証
@@ -103,7 +103,7 @@ namespace TCPServerClient
                 }
                 catch (Exception)
                 {
-                    cc.SystemWrite(4, new byte[1], -1, false);
+                    cc.SystemWrite((byte)TCPSystemCommand.Result, new byte[1], -1, false);
                     return;
                 }
 
@@ -126,13 +126,13 @@ namespace TCPServerClient
                         cc.Cryptor.Key = key;
 
                         cc.IsAuthenticated = true;
-                        cc.SystemWrite(4, new byte[] { 1 }, -1, false);
+                        cc.SystemWrite((byte)TCPSystemCommand.Result, new byte[] { 1 }, -1, false);
                         authenticated = true;
                     }
                 }
                 if (!authenticated)
                 {
-                    cc.SystemWrite(4, new byte[1], -1, false);
+                    cc.SystemWrite((byte)TCPSystemCommand.Result, new byte[1], -1, false);
                 }
             }
         }

@@ -81,7 +81,7 @@ public class ClientConnection
 			size = array.Length;
 		}
 		byte[] pkt = new byte[size + 1];
-		pkt[0] = 0xff;
+		pkt[0] = AESProtocolDefines.NonAESProtocolPacketBits;
 		Buffer.BlockCopy(array, 0, pkt, 1, size);
 		Write(pkt, -1, crypt);
 	}
@@ -91,10 +91,10 @@ public class ClientConnection
 		if(size < 0) {
 			size = array.Length;
 		}
-		byte[] pkt = new byte[size + 4];
-		pkt[0] = (byte)((size < CompressSizeThreshold ? 0 : 64) | (crypt ? 128 : 0));
-		Buffer.BlockCopy(array, 0, pkt, 4, size);
-		WritePackets.AddPacket(pkt, size + 4);
+		byte[] pkt = new byte[size + TCPHeaderBit.HeaderSize];
+		pkt[0] = (byte)((size < CompressSizeThreshold ? 0 : TCPHeaderBit.Compress) | (crypt ? TCPHeaderBit.Crypto : 0));
+		Buffer.BlockCopy(array, 0, pkt, TCPHeaderBit.HeaderSize, size);
+		WritePackets.AddPacket(pkt, size + TCPHeaderBit.HeaderSize);
 	}
 
 	public void Write(IProtocolBase pkt, bool crypt)
@@ -112,10 +112,10 @@ public class ClientConnection
 		if(size < 0) {
 			size = array.Length;
 		}
-		byte[] pkt = new byte[size + 4];
-		pkt[0] = (byte)((size < CompressSizeThreshold ? 0 : 64) | (crypt ? 128 : 0) | (command & 0x3f));
-		Buffer.BlockCopy(array, 0, pkt, 4, size);
-		WritePackets.AddPacket(pkt, size + 4);
+		byte[] pkt = new byte[size + TCPHeaderBit.HeaderSize];
+		pkt[0] = (byte)((size < CompressSizeThreshold ? 0 : TCPHeaderBit.Compress) | (crypt ? TCPHeaderBit.Crypto : 0) | (command & TCPHeaderBit.SystemCommandNo));
+		Buffer.BlockCopy(array, 0, pkt, TCPHeaderBit.HeaderSize, size);
+		WritePackets.AddPacket(pkt, size + TCPHeaderBit.HeaderSize);
 	}
 
 	public void Write(Packet pkt)

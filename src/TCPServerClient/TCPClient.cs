@@ -46,7 +46,7 @@ public class TCPClient
 	public TCPClient(int port = DefaultPort)
 	{
 		_port = port;
-		CompressSizeThreshold = 512;
+		CompressSizeThreshold = BasicDefinitions.DefaultCompressSizeThreshold;
 	}
 
 	public virtual void Connect(string host, int port = DefaultPort)
@@ -68,10 +68,10 @@ public class TCPClient
 			if(size < 0) {
 				size = array.Length;
 			}
-			byte[] pkt = new byte[size + 4];
-			pkt[0] = (byte)((size < CompressSizeThreshold ? 0 : 64) | (crypt ? 128 : 0));
-			Buffer.BlockCopy(array, 0, pkt, 4, size);
-			_writePackets.AddPacket(pkt, size + 4);
+			byte[] pkt = new byte[size + TCPHeaderBit.HeaderSize];
+			pkt[0] = (byte)((size < CompressSizeThreshold ? 0 : TCPHeaderBit.Compress) | (crypt ? TCPHeaderBit.Crypto : 0));
+			Buffer.BlockCopy(array, 0, pkt, TCPHeaderBit.HeaderSize, size);
+			_writePackets.AddPacket(pkt, size + TCPHeaderBit.HeaderSize);
 		}
 	}
 
@@ -81,10 +81,10 @@ public class TCPClient
 			if(size < 0) {
 				size = array.Length;
 			}
-			byte[] pkt = new byte[size + 4];
-			pkt[0] = (byte)((size < CompressSizeThreshold ? 0 : 64) | (crypt ? 128 : 0) | (command & 0x3f));
-			Buffer.BlockCopy(array, 0, pkt, 4, size);
-			_writePackets.AddPacket(pkt, size + 4);
+			byte[] pkt = new byte[size + TCPHeaderBit.HeaderSize];
+			pkt[0] = (byte)((size < CompressSizeThreshold ? 0 : TCPHeaderBit.Compress) | (crypt ? TCPHeaderBit.Crypto : 0) | (command & TCPHeaderBit.SystemCommandNo));
+			Buffer.BlockCopy(array, 0, pkt, TCPHeaderBit.HeaderSize, size);
+			_writePackets.AddPacket(pkt, size + TCPHeaderBit.HeaderSize);
 		}
 	}
 
@@ -103,23 +103,23 @@ public class TCPClient
 
 	protected virtual byte[]? OnPacketEncode(byte[] pkt)
 	{
-		if((pkt[0] & 0x40) != 0) {
+		if((pkt[0] & TCPHeaderBit.Compress) != 0) {
 			byte[] compPkt;
 			try {
 				compPkt = SLZ4.Compress(pkt, 0, pkt.Length);
 				if(compPkt.Length > pkt.Length) {
-					pkt[0] &= 0xbf;
+					pkt[0] &= 0xFF ^ TCPHeaderBit.Compress;
 					return pkt;
 				}
 			} catch(Exception) {
-				pkt[0] &= 0xbf;
+				pkt[0] &= 0xFF ^ TCPHeaderBit.Compress;
 				return pkt;
 			}
 
 			int headerAndSize = pkt[0] | (pkt.Length << 8);
-			var buffer = new byte[compPkt.Length + 4];
-			Buffer.BlockCopy(BitConverter.GetBytes(headerAndSize), 0, buffer, 0, 4);
-			Buffer.BlockCopy(compPkt, 0, buffer, 4, compPkt.Length);
+			var buffer = new byte[compPkt.Length + TCPHeaderBit.HeaderSize];
+			Buffer.BlockCopy(BitConverter.GetBytes(headerAndSize), 0, buffer, 0, TCPHeaderBit.HeaderSize);
+			Buffer.BlockCopy(compPkt, 0, buffer, TCPHeaderBit.HeaderSize, compPkt.Length);
 			return buffer;
 		}
 		return pkt;
@@ -127,10 +127,10 @@ public class TCPClient
 
 	protected virtual byte[]? OnPacketDecode(byte[] pkt)
 	{
-		if((pkt[0] & 0x40) != 0) {
-			int completeSize = (int)((BitConverter.ToInt32(pkt, 0) & 0xffffff00) >> 8);
+		if((pkt[0] & TCPHeaderBit.Compress) != 0) {
+			int completeSize = (int)((BitConverter.ToInt32(pkt, 0) & TCPHeaderBit.CompressSize) >> TCPHeaderBit.CompressSizeShift);
 			try {
-				return SLZ4.Decompress(pkt, 4, pkt.Length - 4, completeSize);
+				return SLZ4.Decompress(pkt, TCPHeaderBit.HeaderSize, pkt.Length - TCPHeaderBit.HeaderSize, completeSize);
 			} catch(Exception) {
 				return null;
 			}
@@ -140,7 +140,7 @@ public class TCPClient
 
 	protected virtual void OnSystemCommand(byte command, byte[] pkt)
 	{
-		if(command == 1) {
+		if(command == (byte)TCPSystemCommand.Ping) {
 			_stopWatch!.Restart();
 		}
 	}
@@ -163,7 +163,7 @@ public class TCPClient
 			_writePackets = new PacketBuffer();
 			_receiveTask = STask.TaskStart(ReceiveThread);
 			_sendTask = STask.TaskStart(SendThread);
-			_remoteCloseCheckTimer = new Timer(RemoteCloseCheckTimer, null, 2000, 2000);
+			_remoteCloseCheckTimer = new Timer(RemoteCloseCheckTimer, null, TimeSpan.FromSeconds(BasicDefinitions.CloseCheckTimerInterval), TimeSpan.FromSeconds(BasicDefinitions.CloseCheckTimerInterval));
 			_stopWatch = Stopwatch.StartNew();
 			Connected?.Invoke(this);
 		} catch(SocketException ex) {
@@ -178,8 +178,8 @@ public class TCPClient
 	protected void RemoteCloseCheckTimer(object? state)
 	{
 		if(_client != null) {
-			SystemWrite(1, new byte[1], 1, false);
-			if(_stopWatch!.Elapsed.TotalSeconds > 40) {
+			SystemWrite((byte)TCPSystemCommand.Ping, new byte[1], 1, false);
+			if(_stopWatch!.Elapsed.TotalSeconds > BasicDefinitions.PingTimeOut) {
 				Timeouted?.Invoke(this);
 				Close();
 			}
@@ -202,7 +202,7 @@ public class TCPClient
 					byte[] pkt = _writePackets.GetPacket(false);
 					byte[]? convertedPacket = OnPacketEncode(pkt);
 					byte[] sizeBuf = BitConverter.GetBytes(convertedPacket!.Length);
-					stream.Write(sizeBuf, 0, 4);
+					stream.Write(sizeBuf, 0, BasicDefinitions.PacketSizeBytes);
 					stream.Write(convertedPacket, 0, convertedPacket.Length);
 					stream.Flush();
 				}
@@ -244,21 +244,21 @@ public class TCPClient
 		int receivedSize;
 		try {
 			receivedSize = 0;
-			byte[] sizeBuf = new byte[4];
+			byte[] sizeBuf = new byte[BasicDefinitions.PacketSizeBytes];
 			NetworkStream stream = _client!.GetStream();
 			while(true) {
 				Thread.Sleep(1);
 				task.Polling();
 				if(stream.DataAvailable) {
-					int ds = stream.Read(sizeBuf, 0, 4);
-					if(ds < 4) {	// ヘッダーが分かれて届いたときは残りを待つ
-						stream.ReadExactly(sizeBuf, ds, 4 - ds);
-						ds = 4;
+					int ds = stream.Read(sizeBuf, 0, BasicDefinitions.PacketSizeBytes);
+					if(ds < BasicDefinitions.PacketSizeBytes) {	// ヘッダーが分かれて届いたときは残りを待つ
+						stream.ReadExactly(sizeBuf, ds, BasicDefinitions.PacketSizeBytes - ds);
+						ds = BasicDefinitions.PacketSizeBytes;
 					}
 					receivedSize = 0;
-					if(ds >= 4) {
+					if(ds >= BasicDefinitions.PacketSizeBytes) {
 						int realpacketsize = BitConverter.ToInt32(sizeBuf, 0);
-						if(realpacketsize < 4 || realpacketsize >= BasicDefinitions.DefaultMaxReceiveBufferSize) {	// 受信バッファの範囲外なら切断する
+						if(realpacketsize < BasicDefinitions.PacketSizeBytes || realpacketsize >= BasicDefinitions.DefaultMaxReceiveBufferSize) {	// 受信バッファの範囲外なら切断する
 							Close();
 							continue;
 						}
@@ -281,14 +281,14 @@ public class TCPClient
 								Close();
 							}
 						} else {
-							byte command = (byte)(recvdata[0] & 0x3f);
-							if(command > 0) {
-								var data = new byte[recvdata.Length - 4];
-								Buffer.BlockCopy(recvdata, 4, data, 0, recvdata.Length - 4);
+							byte command = (byte)(recvdata[0] & TCPHeaderBit.SystemCommandNo);
+							if(command > (byte)TCPSystemCommand.Normal) {
+								var data = new byte[recvdata.Length - TCPHeaderBit.HeaderSize];
+								Buffer.BlockCopy(recvdata, TCPHeaderBit.HeaderSize, data, 0, recvdata.Length - TCPHeaderBit.HeaderSize);
 								OnSystemCommand(command, data);
 							} else {
-								var data = new byte[recvdata.Length - 4];
-								Buffer.BlockCopy(recvdata, 4, data, 0, recvdata.Length - 4);
+								var data = new byte[recvdata.Length - TCPHeaderBit.HeaderSize];
+								Buffer.BlockCopy(recvdata, TCPHeaderBit.HeaderSize, data, 0, recvdata.Length - TCPHeaderBit.HeaderSize);
 								if(OnReceivedPacket(data) == false) {
 									_readPackets!.AddPacket(data);
 								}

@@ -244,9 +244,9 @@ public class TCPServer
         }
 
         int headerAndSize = pkt[0] | (pkt.Length << 8);          // ヘッダ+元のデータ長を合成する
-        var pkt2 = new byte[outdata.Length + 4];
-        Buffer.BlockCopy(BitConverter.GetBytes(headerAndSize), 0, pkt2, 0, 4);   // 合成したデータをコピー
-        Buffer.BlockCopy(outdata, 0, pkt2, 4, outdata.Length);   // 圧縮したデータをコピー
+        var pkt2 = new byte[outdata.Length + TCPHeaderBit.HeaderSize];
+        Buffer.BlockCopy(BitConverter.GetBytes(headerAndSize), 0, pkt2, 0, TCPHeaderBit.HeaderSize);   // 合成したデータをコピー
+        Buffer.BlockCopy(outdata, 0, pkt2, TCPHeaderBit.HeaderSize, outdata.Length);   // 圧縮したデータをコピー
         return pkt2;
     }
 
@@ -265,7 +265,7 @@ public class TCPServer
         int originalSize = (int)((BitConverter.ToInt32(pkt, 0) & TCPHeaderBit.CompressSize) >> TCPHeaderBit.CompressSizeShift);       // アンセットするヘッダを取り出す
         try
         {
-            return SLZ4.Decompress(pkt, 4, pkt.Length - 4, originalSize);
+            return SLZ4.Decompress(pkt, TCPHeaderBit.HeaderSize, pkt.Length - TCPHeaderBit.HeaderSize, originalSize);
         }
         catch (Exception)
         {
@@ -346,7 +346,7 @@ public class TCPServer
                     cs.CompressSizeThreshold = CompressSizeThreshold;
                     cs.SendTask = STask.TaskStart(SendThread);
                     cs.ReceiveTask = STask.TaskStart(ReceiveThread);
-                    cs.RemoteCloseCheckTimer = new System.Threading.Timer(RemoteCloseCheckTimer, cs, 2000, 2000);
+                    cs.RemoteCloseCheckTimer = new System.Threading.Timer(RemoteCloseCheckTimer, cs, TimeSpan.FromSeconds(BasicDefinitions.CloseCheckTimerInterval), TimeSpan.FromSeconds(BasicDefinitions.CloseCheckTimerInterval));
                     cs.IsAuthenticated = DefaultAuthenticated;
                     _clientConnection[cs.SendTask] = cs;
                     _clientConnection[cs.ReceiveTask] = cs;
@@ -449,7 +449,7 @@ public class TCPServer
                     var wb = cs.WritePackets.GetPacket(false)!;    // 待機なしでパケットデータ取り出し
                     wb = OnPacketEncode(cs, wb);              // 必要に応じて変換処理を行う
                     var sendSize = BitConverter.GetBytes(wb.Length);
-                    networkStream.Write(sendSize, 0, 4);         // ヘッダを送信
+                    networkStream.Write(sendSize, 0, BasicDefinitions.PacketSizeBytes);         // ヘッダを送信
                     networkStream.Write(wb, 0, wb.Length);   // 送信要求があったキューを送信（ブロック）
                     networkStream.Flush();                   // すぐに送信
                 }
@@ -510,7 +510,7 @@ public class TCPServer
         }
         try {
 			var ds = 0;
-			var bytes = new byte[4];
+			var bytes = new byte[BasicDefinitions.PacketSizeBytes];
 			var networkStream = cs!.ClientSocket.GetStream();
 			while (true)
 			{
@@ -518,14 +518,14 @@ public class TCPServer
 				task.Polling();	// キャンセルされてたらthrowする
 				if (networkStream.DataAvailable)         // 受信データがあるとき
 				{
-					var n = networkStream.Read(bytes, 0, 4);   // まずはデータ長情報を取得（ブロック）
-					if (n < 4)                                 // 分かれて届いたときは残りを待つ
+					var n = networkStream.Read(bytes, 0, BasicDefinitions.PacketSizeBytes);   // まずはデータ長情報を取得（ブロック）
+					if (n < BasicDefinitions.PacketSizeBytes)                                 // 分かれて届いたときは残りを待つ
 					{
-						networkStream.ReadExactly(bytes, n, 4 - n);
-						n = 4;
+						networkStream.ReadExactly(bytes, n, BasicDefinitions.PacketSizeBytes - n);
+						n = BasicDefinitions.PacketSizeBytes;
 					}
 					ds = 0;
-					if (n >= 4)
+					if (n >= BasicDefinitions.PacketSizeBytes)
 					{
 						var ts = BitConverter.ToInt32(bytes, 0);               // データ長情報から受信すべきデータ数
 						if (ts < BasicDefinitions.PacketSizeBytes || ts >= BasicDefinitions.DefaultMaxReceiveBufferSize)
@@ -562,16 +562,16 @@ public class TCPServer
 						var command = (byte)(receiveBuffer[0] & TCPHeaderBit.SystemCommandNo);        // システムコマンド取得
 						if (command > (byte)TCPSystemCommand.Normal)   // Pingを受けたときなどはここで処理
 						{
-							var pkt = new byte[receiveBuffer.Length - 4];
-							Buffer.BlockCopy(receiveBuffer, 4, pkt, 0, receiveBuffer.Length - 4);
+							var pkt = new byte[receiveBuffer.Length - TCPHeaderBit.HeaderSize];
+							Buffer.BlockCopy(receiveBuffer, TCPHeaderBit.HeaderSize, pkt, 0, receiveBuffer.Length - TCPHeaderBit.HeaderSize);
 							OnSystemCommand(cs, command, pkt);   // システムコマンドは暗号化の有無に関わらず処理する
 						}
 						else                                    // 通常コマンドのとき
 						{
 							if (cs.IsAuthenticated)              // 認証依頼状態のときは切り分け処理を行う
 							{
-								var pkt = new byte[receiveBuffer.Length - 4];
-								Buffer.BlockCopy(receiveBuffer, 4, pkt, 0, receiveBuffer.Length - 4);
+								var pkt = new byte[receiveBuffer.Length - TCPHeaderBit.HeaderSize];
+								Buffer.BlockCopy(receiveBuffer, TCPHeaderBit.HeaderSize, pkt, 0, receiveBuffer.Length - TCPHeaderBit.HeaderSize);
 								if (!OnReceivedPacket(cs, pkt))
 								{
 									cs.ReadPackets.AddPacket(pkt);     // 受信バッファに書き込む

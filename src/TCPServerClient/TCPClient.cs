@@ -1,4 +1,3 @@
-#pragma warning disable CA1869       
 using System;
 using System.Diagnostics;
 using System.IO;
